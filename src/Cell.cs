@@ -89,6 +89,7 @@ public partial class Cell : MonoBehaviour {
 
     public void RemoveCounter () {
         Counter = null;
+        UpdateInteractableState ();
     }
 
     public void Place () {

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.Events;
+using MutatorNamespace;
 
 public class Solutions : NetworkBehaviour
 {

@@ -541,7 +541,7 @@ public class GameLobby : NetworkBehaviour
         }
 
         // Remove the disconnected clients lobby reference.
-        foreach (Player player in ConnectedLobby.Players)
+        foreach (Unity.Services.Lobbies.Models.Player player in ConnectedLobby.Players)
         {
             if (player.Data == null || !player.Data.ContainsKey(PlayersNetworkIdKey) || string.IsNullOrEmpty(player.Data[PlayersNetworkIdKey].Value) ||
                 disconnectedClientsNetworkId.ToString() != player.Data[PlayersNetworkIdKey].Value) { continue; }

@@ -392,8 +392,8 @@ public class LobbyMenu : Menu
 
         connectedLobbyName.text = "Name: " + gameLobby.ConnectedLobby.Name;
 
-        List<Player> connectedLobbyPlayers = gameLobby.ConnectedLobby.Players;
-        foreach (Player player in connectedLobbyPlayers)
+        List<Unity.Services.Lobbies.Models.Player> connectedLobbyPlayers = gameLobby.ConnectedLobby.Players;
+        foreach (Unity.Services.Lobbies.Models.Player player in connectedLobbyPlayers)
         {
             if (player.Data == null || player.Data.ContainsKey(gameLobby.PlayerNameKey) == false || player.Data.ContainsKey(gameLobby.PlayersNetworkIdKey) == false)
             {

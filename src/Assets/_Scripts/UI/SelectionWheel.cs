@@ -4,7 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
-using static MutatorNamespace;
+using MutatorNamespace;
 using System;
 
 public class SelectionWheel : NetworkBehaviour

@@ -29,8 +29,8 @@ namespace MutatorNamespace
 
         #region Events
 
-        public static UnityEvent PowerUpUsedEvent { get; set; }
-        public static UnityEvent PowerUpResolvedEvent { get; set; }
+        public static UnityEvent PowerUpUsedEvent { get; set; } = new UnityEvent();
+        public static UnityEvent PowerUpResolvedEvent { get; set; } = new UnityEvent();
         
         #endregion
         

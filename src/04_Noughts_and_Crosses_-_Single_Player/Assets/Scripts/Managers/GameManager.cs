@@ -324,11 +324,16 @@ public class GameManager : NetworkBehaviour
         // Update the UI with the correct background colour and match outcome.
         gameOverMenu.DisplayMatchOutcome(matchOutcome, backgroundColour);
 
+        // Merge the groups of counters, and outline them with the border display.
+        MergeTileGroups();
+        GetGroupOutline();
+        DrawBorder();
+
         // When ending an online match, the host should return to the main menu.
         if (MatchmakingSystem.IsOnline && MatchmakingSystem.IsHostClient)
         {
             DespawnRuntimeNetworkObjects();
-            await matchmakingSystem.LoadMainMenu(false, LoadSceneMode.Additive);
+            await matchmakingSystem.LoadMainMenu(false, LoadSceneMode.Additive, false);
         }
 
         IInteractiveMutator.ResetStaticVariables();
@@ -736,7 +741,7 @@ public class GameManager : NetworkBehaviour
         }
 
         // Checks the state of counters' group-ings.
-        solutionsScript.CheckForScoringLine(Cells[pressedTileIndex]);
+        solutionsScript.CheckForScoringLine(Cells[pressedTileIndex], true);
 
         /* Post turn logic. */
         if (!MatchmakingSystem.IsOnline)
@@ -955,7 +960,7 @@ public class GameManager : NetworkBehaviour
                         continue;
 
                     // Only merge with groups lying directly up, down, left or right.
-                    if (k != (int)DriverHelper.Direction.Left && k != (int)DriverHelper.Direction.Down && k != (int)DriverHelper.Direction.Up && k != (int)DriverHelper.Direction.Right)
+                    if (k != (int)Cell.CellID.Left && k != (int)Cell.CellID.Down && k != (int)Cell.CellID.Up && k != (int)Cell.CellID.Right)
                         continue;
 
                     if (neighbour.GroupIndex == -1)
