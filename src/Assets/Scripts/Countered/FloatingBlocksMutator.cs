@@ -45,7 +45,7 @@ public class FloatingBlocksMutator : Mutator, IMutatorSlider
 
         int spawnedCounters = 0;
         int spawnCounters = (int)(gameManager.Cells.Length * (currentSpawnPercentage / 100));
-        while (spawnedCounters <= spawnCounters)
+        while (spawnedCounters < spawnCounters)
         {
             int randomIndex = Random.Range(0, gameManager.Cells.Length);
             if (gameManager.Cells[randomIndex].Counter) continue;
