@@ -132,7 +132,7 @@ namespace Kinectris.Example
                 TextMeshProUGUI id = null;
                 rows[i] = Button($"Lobby Result {i + 1}", results.transform, () => lobbyMenu.OnSelectLobby(id)).gameObject;
                 names[i] = Label($"Lobby Result {i + 1} Name", rows[i].transform, "");
-                locks[i] = Ui($"Lobby Result {i + 1} Lock", rows[i].transform, Vector2.zero, new Vector2(40, 40), typeof(Image)).GetComponent<Image>();
+                locks[i] = Ui($"Lobby Result {i + 1} Lock Icon", rows[i].transform, Vector2.zero, new Vector2(40, 40), typeof(Image)).GetComponent<Image>();
                 counts[i] = Label($"Lobby Result {i + 1} Players", rows[i].transform, "");
                 ids[i] = id = Label($"Lobby Result {i + 1} Id", rows[i].transform, "");
                 rows[i].SetActive(false);

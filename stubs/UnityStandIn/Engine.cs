@@ -45,12 +45,13 @@ namespace UnityEngine
         /// <summary>Registers the builder of a scene: it creates the scene's objects and sets their fields.</summary>
         public static void RegisterScene(string name, int buildIndex, Action build) => builders[name] = (buildIndex, build);
 
-        /// <summary>Forgets every object, scene and static engine state (the builders stay).</summary>
+        /// <summary>Destroys every object (with OnDestroy, as when the game quits) and forgets the scenes and engine state.</summary>
         public static void Reset()
         {
-            foreach (GameObject o in objects.ToArray())
+            SynchronizationContext.SetSynchronizationContext(Context);
+            foreach (GameObject o in objects.Where(o => o.transform.parent is null).ToArray())
             {
-                o.destroyed = true;
+                DestroyNow(o);
             }
             objects.Clear();
             scenes.Clear();
