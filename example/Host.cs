@@ -133,9 +133,13 @@ namespace Kinectris.Example
                         throw new ArgumentException($"unknown command '{verb}'");
                 }
             }
-            catch (Exception e) when (e is ArgumentException || e is FormatException || e is InvalidOperationException || e is NullReferenceException)
+            catch (Exception e) when (e is ArgumentException || e is FormatException)
             {
                 Console.Error.WriteLine($"{line}: {e.Message}");
+            }
+            catch (Exception e)
+            {
+                UnityEngine.Debug.LogException(e);
             }
             Frame();
             return !Engine.QuitRequested;

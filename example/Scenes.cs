@@ -420,7 +420,8 @@ namespace Kinectris.Example
             return slider;
         }
 
-        // The game-over menu's statistics panel: outcome, foreground, close button and ten statistic rows under a scroll zone.
+        // The game-over menu: its sub-menu panel (outcome, foreground, close button), and ten statistic rows under a scroll zone,
+        // which are active when the menu wakes so that it finds their value texts.
         private static GameObject BuildStatistics(GameOverMenu gameOverMenu)
         {
             StatisticsMenu statistics = Ui("Statistics Menu", gameOverMenu.transform, new Vector2(960, 540), new Vector2(900, 700)).AddComponent<StatisticsMenu>();
@@ -432,7 +433,7 @@ namespace Kinectris.Example
             Set(gameOverMenu, "closeButton", close);
             Set(gameOverMenu, "closeButtonText", Label("Close Statistics Text", close.transform, ""));
 
-            GameObject zone = Ui("Statistics Scroll Zone", statistics.transform, new Vector2(960, 500), new Vector2(800, 400), typeof(Scrollbar));
+            GameObject zone = Ui("Statistics Scroll Zone", gameOverMenu.transform, new Vector2(960, 500), new Vector2(800, 400), typeof(Scrollbar));
             ScrollZone scrollZone = zone.AddComponent<ScrollZone>();
             zone.GetComponent<Scrollbar>().onValueChanged.AddListener(_ => scrollZone.OnScroll());
             OnPointer(zone, () => scrollZone.ToggleScrollState(true), () => scrollZone.ToggleScrollState(false));
@@ -445,7 +446,6 @@ namespace Kinectris.Example
             {
                 GameObject row = Ui(labels[i], list.transform, new Vector2(960, 680 - 40 * i), new Vector2(800, 40));
                 row.tag = "Statistic";
-                Label(labels[i] + " Label", row.transform, labels[i]);
                 foreach (string player in i < 2 ? new[] { "" } : new[] { " Cross", " Circle" })
                 {
                     Label(labels[i] + player, row.transform, "").tag = "Statistic Value";

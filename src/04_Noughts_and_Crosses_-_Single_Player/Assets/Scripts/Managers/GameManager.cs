@@ -417,7 +417,7 @@ public class GameManager : NetworkBehaviour
         }
         for (int index = 0; index < cellGroups.Length; ++index)
         {
-            for (int i = 0; i < cellGroups[index].Length; ++i)
+            for (int i = 0; cellGroups[index] != null && i < cellGroups[index].Length; ++i)
             {
                 if(cellGroups[index][i])
                 {
