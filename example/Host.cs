@@ -194,6 +194,11 @@ namespace Kinectris.Example
                 screen.AppendLine("[loading screen]");
             }
             screen.AppendLine("Menus: " + string.Join(", ", active.Where(o => o.GetComponent<Menu>() && o.transform is RectTransform r && r.sizeDelta != Vector2.zero).Select(o => o.name)));
+            int falling = UnityEngine.Object.FindObjectsByType<BackgroundCounter>(FindObjectsSortMode.None).Count(c => c.IsOnScreen);
+            if (falling > 0)
+            {
+                screen.AppendLine($"Background: {falling} counters falling");
+            }
             Animator sidePanel = GameObject.FindGameObjectWithTag("Side Panel")?.GetComponent<Animator>();
             if (sidePanel)
             {

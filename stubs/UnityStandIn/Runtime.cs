@@ -212,8 +212,8 @@ namespace UnityEngine
         // Whether a setting exists.
         public static bool HasKey(string key) => Load().ContainsKey(key);
 
-        // Stores a float, as text with its seven significant digits.
-        public static void SetFloat(string key, float value) => Store(key, value.ToString("G7", System.Globalization.CultureInfo.InvariantCulture));
+        // Stores a float.
+        public static void SetFloat(string key, float value) => Store(key, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         // Reads a float.
         public static float GetFloat(string key, float defaultValue = 0) => Load().TryGetValue(key, out string value) && float.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out float result) ? result : defaultValue;
