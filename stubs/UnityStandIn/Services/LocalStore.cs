@@ -1,5 +1,5 @@
-// Plain stand-in for the Unity Lobby and Relay services' back end (not the real one): one JSON file on this machine.
-// Two copies of the game that point at the same file (KINECTRIS_LOBBY_STORE) see each other's lobbies and join codes.
+// Plain stand-in for the Unity Lobby service's back end (not the real one): one JSON file on this machine.
+// Two copies of the game that point at the same file (KINECTRIS_LOBBY_STORE) see each other's lobbies.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -16,9 +16,6 @@ namespace Unity.Services.Core
     {
         // Open lobbies, oldest first.
         public List<StoredLobby> Lobbies { get; set; } = new List<StoredLobby>();
-
-        // Relay join codes, oldest first.
-        public List<StoredJoinCode> JoinCodes { get; set; } = new List<StoredJoinCode>();
     }
 
     /// <summary>
@@ -79,27 +76,6 @@ namespace Unity.Services.Core
 
         // The value.
         public string Value { get; set; }
-    }
-
-    /// <summary>
-    /// What a relay join code leads to: the host's relay server and connection data.
-    /// </summary>
-    internal class StoredJoinCode
-    {
-        // The join code, in capitals.
-        public string Code { get; set; }
-
-        // The host allocation's id.
-        public Guid HostAllocationId { get; set; }
-
-        // The relay server's address.
-        public string IpV4 { get; set; }
-
-        // The relay server's port.
-        public int Port { get; set; }
-
-        // The host allocation's connection data.
-        public byte[] HostConnectionData { get; set; }
     }
 
     /// <summary>
@@ -197,7 +173,6 @@ namespace Unity.Services.Core
             {
                 StoreContents contents = JsonSerializer.Deserialize<StoreContents>(text, jsonOptions) ?? new StoreContents();
                 contents.Lobbies ??= new List<StoredLobby>();
-                contents.JoinCodes ??= new List<StoredJoinCode>();
                 return contents;
             }
             catch (JsonException)

@@ -1,14 +1,9 @@
 // Plain stand-in for the Unity Relay package (com.unity.services.relay), not the real one.
-// No relay server exists: allocations point at this machine (loopback, or KINECTRIS_RELAY_HOST) on a free port,
-// and join codes are kept in the shared store file (see LocalStore) so another copy of the game can use them.
+// No relay server exists: allocations point at this machine (loopback, or KINECTRIS_RELAY_HOST); nothing is sent.
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Threading.Tasks;
-using Unity.Services.Core;
 using Unity.Services.Relay.Models;
 
 namespace Unity.Services.Relay.Models
@@ -91,151 +86,47 @@ namespace Unity.Services.Relay
         // Join codes use capitals and digits.
         private const string CodeCharacters = "ABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789";
 
-        // Join codes kept in the store file at most; older ones are dropped.
-        private const int MaximumStoredJoinCodes = 256;
-
-        // This process's allocations and the join codes already given for them.
-        private readonly Dictionary<Guid, Allocation> allocations = new Dictionary<Guid, Allocation>();
-        private readonly Dictionary<Guid, string> joinCodes = new Dictionary<Guid, string>();
-
         /// <summary>
         /// The one service of this process.
         /// </summary>
         public static RelayService Instance { get; } = new RelayService();
 
         /// <summary>
-        /// Makes a host allocation on this machine's relay address and a free port.
+        /// Makes a host allocation on this machine's relay address.
         /// </summary>
         public Task<Allocation> CreateAllocationAsync(int maxConnections)
         {
-            var allocation = new Allocation();
-            Fill(allocation, new RelayServer(RelayHost(), FreePort()));
-
-            lock (allocations)
-            {
-                allocations[allocation.AllocationId] = allocation;
-            }
-
-            return Task.FromResult(allocation);
+            return Task.FromResult(Fill(new Allocation()));
         }
 
         /// <summary>
-        /// A 6-character join code for the allocation, the same one each time it is asked for.
+        /// A random 6-character join code for the allocation.
         /// </summary>
         public Task<string> GetJoinCodeAsync(Guid allocationId)
         {
-            Allocation allocation;
-
-            lock (allocations)
-            {
-                if (joinCodes.TryGetValue(allocationId, out string known))
-                {
-                    return Task.FromResult(known);
-                }
-
-                allocations.TryGetValue(allocationId, out allocation);
-            }
-
-            string code = LocalStore.Use(true, store =>
-            {
-                string fresh;
-
-                do
-                {
-                    fresh = RandomNumberGenerator.GetString(CodeCharacters, 6);
-                }
-                while (store.JoinCodes.Any(entry => entry?.Code == fresh));
-
-                if (allocation != null)
-                {
-                    store.JoinCodes.Add(new StoredJoinCode
-                    {
-                        Code = fresh,
-                        HostAllocationId = allocation.AllocationId,
-                        IpV4 = allocation.RelayServer.IpV4,
-                        Port = allocation.RelayServer.Port,
-                        HostConnectionData = allocation.ConnectionData
-                    });
-
-                    if (store.JoinCodes.Count > MaximumStoredJoinCodes)
-                    {
-                        store.JoinCodes.RemoveRange(0, store.JoinCodes.Count - MaximumStoredJoinCodes);
-                    }
-                }
-
-                return fresh;
-            });
-
-            lock (allocations)
-            {
-                joinCodes[allocationId] = code;
-            }
-
-            return Task.FromResult(code);
+            return Task.FromResult(RandomNumberGenerator.GetString(CodeCharacters, 6));
         }
 
         /// <summary>
-        /// Joins the allocation behind the code (any case); an unknown code gives an allocation with port 0 and no host data.
+        /// Joins the allocation behind a code: a place on this machine's relay address.
         /// </summary>
         public Task<JoinAllocation> JoinAllocationAsync(string joinCode)
         {
-            string wanted = (joinCode ?? "").Trim().ToUpperInvariant();
-            StoredJoinCode host = LocalStore.Use(false, store => store.JoinCodes.LastOrDefault(entry => entry?.Code == wanted));
-            var allocation = new JoinAllocation
-            {
-                HostConnectionData = host?.HostConnectionData ?? Array.Empty<byte>()
-            };
-            Fill(allocation, host == null ? new RelayServer(RelayHost(), 0) : new RelayServer(host.IpV4, host.Port));
+            JoinAllocation allocation = Fill(new JoinAllocation());
+            allocation.HostConnectionData = RandomNumberGenerator.GetBytes(16);
             return Task.FromResult(allocation);
         }
 
-        // Gives the allocation a new id, key and connection data on the given server.
-        private static void Fill(Allocation allocation, RelayServer server)
+        // Gives the allocation a new id, key and connection data on the relay address (KINECTRIS_RELAY_HOST, else loopback).
+        private static T Fill<T>(T allocation) where T : Allocation
         {
+            string host = Environment.GetEnvironmentVariable("KINECTRIS_RELAY_HOST");
             allocation.AllocationId = Guid.NewGuid();
             allocation.AllocationIdBytes = allocation.AllocationId.ToByteArray();
             allocation.Key = RandomNumberGenerator.GetBytes(64);
             allocation.ConnectionData = RandomNumberGenerator.GetBytes(16);
-            allocation.RelayServer = server;
-        }
-
-        // KINECTRIS_RELAY_HOST when set, else the loopback address.
-        private static string RelayHost()
-        {
-            string configured = Environment.GetEnvironmentVariable("KINECTRIS_RELAY_HOST");
-            return string.IsNullOrWhiteSpace(configured) ? IPAddress.Loopback.ToString() : configured.Trim();
-        }
-
-        // A port that is free for both UDP and TCP right now.
-        private static int FreePort()
-        {
-            for (int attempt = 0; attempt < 20; attempt++)
-            {
-                var tcp = new TcpListener(IPAddress.Any, 0);
-                tcp.Start();
-                int port = ((IPEndPoint)tcp.LocalEndpoint).Port;
-
-                try
-                {
-                    using (var udp = new UdpClient(new IPEndPoint(IPAddress.Any, port)))
-                    {
-                        return port;
-                    }
-                }
-                catch (SocketException)
-                {
-                    // Taken for UDP; try another.
-                }
-                finally
-                {
-                    tcp.Stop();
-                }
-            }
-
-            var fallback = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
-            int udpPort = ((IPEndPoint)fallback.Client.LocalEndPoint).Port;
-            fallback.Dispose();
-            return udpPort;
+            allocation.RelayServer = new RelayServer(string.IsNullOrWhiteSpace(host) ? IPAddress.Loopback.ToString() : host.Trim(), 7777);
+            return allocation;
         }
     }
 }
