@@ -16,12 +16,16 @@ namespace Kinectris.Tests
         public Host Host { get; }
         public string Folder { get; }
 
-        // Boots the game and waits for the main menu.
+        // Boots the game as a fresh program would (no singletons from an earlier game) and waits for the main menu.
         public Game(string prefs = null)
         {
             Folder = Directory.CreateTempSubdirectory("kinectris-").FullName;
             Environment.SetEnvironmentVariable("KINECTRIS_PREFS", prefs ?? Path.Combine(Folder, "prefs.json"));
             Environment.SetEnvironmentVariable("KINECTRIS_LOBBY_STORE", Path.Combine(Folder, "lobbies.json"));
+            foreach (System.Type type in new[] { typeof(MatchmakingSystem), typeof(GameLobby), typeof(ErrorMessage), typeof(LoadingScreen) })
+            {
+                type.GetProperty("Singleton").SetValue(null, null);
+            }
             Host = Host.Start(TextWriter.Null, 2f);
             Assert.True(Host.WaitUntil(() => Scene == "Main Menu", 10), "the main menu did not load");
         }

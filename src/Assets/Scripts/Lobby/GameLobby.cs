@@ -465,6 +465,7 @@ public class GameLobby : NetworkBehaviour
 
         HostingInProgress = false;
         JoiningInProgress = false;
+        ResetReadyState();
 
         clientDisconnectedEvent?.Invoke(matchmakingSystem.PlayerNetworkId);
 
