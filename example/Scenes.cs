@@ -398,6 +398,7 @@ namespace Kinectris.Example
             foreach (var (field, player) in new[] { (crossIconField, "Cross"), (circleIconField, "Circle") })
             {
                 GameObject icon = Ui($"{player} {name} Icon", panel, Vector2.zero, new Vector2(40, 40), typeof(Image));
+                icon.GetComponent<Image>().color = Color.black;
                 Set(mutator, field, icon.GetComponent<Image>());
                 icon.SetActive(false);
             }

@@ -90,6 +90,7 @@ public partial class Cell : MonoBehaviour {
     public void RemoveCounter () {
         Counter = null;
         UpdateInteractableState ();
+        Up.cell?.UpdateInteractableState ();
     }
 
     public void Place () {
