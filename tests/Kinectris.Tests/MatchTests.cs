@@ -64,6 +64,7 @@ namespace Kinectris.Tests
             Assert.Equal(line.OrderBy(i => i), Game.Manager.Cells.Where(c => c.Counter && c.Counter.IsScoring.Value).Select(c => c.Index));
             Assert.All(moves, i => Assert.False(Game.CounterAt(i).IsActive.Value));
             Assert.Equal("Circle", Game.Manager.WhoseTurnIsIt.Name);
+            Assert.Equal("Circle Cursor", Cursor.Texture.name);
         }
 
         // A counter that caps the opponent's line of three scores 1 plus the block streak.

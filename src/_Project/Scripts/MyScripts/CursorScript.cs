@@ -55,7 +55,7 @@ public class CursorScript : NetworkBehaviour
         UpdateHelperIconsPosition();
     }
 
-    private void UpdateCursor()
+    public void UpdateCursor()
     {
         if (!gameManager) return;
 

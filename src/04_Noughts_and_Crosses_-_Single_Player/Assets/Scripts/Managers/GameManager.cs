@@ -288,6 +288,7 @@ public class GameManager : NetworkBehaviour
             powerUpWheel.RefreshPowerUpIcons();
             powerUpWheel.RefreshBackButton();
             cursorScript.ChangeHelperIcon(null);
+            cursorScript.UpdateCursor();
         }
 
         processingEndTurnEvent = false;
