@@ -134,9 +134,6 @@ namespace UnityEngine
                 positions[index] = position;
             }
         }
-
-        // Reads a position.
-        public Vector3 GetPosition(int index) => positions[index];
     }
 }
 

@@ -655,9 +655,6 @@ namespace UnityEngine
 
         // The active scene.
         internal static SceneData ActiveScene { get => active; set => active = value; }
-
-        // The scene currently being built.
-        internal static SceneData Building => building;
     }
 
     /// <summary>A single-threaded synchronisation context whose posted work runs when the loop pumps it.</summary>

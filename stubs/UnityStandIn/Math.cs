@@ -85,9 +85,6 @@ namespace UnityEngine
         // Sets the components of this copy.
         public void Set(float newX, float newY, float newZ) { x = newX; y = newY; z = newZ; }
 
-        // The distance between two points.
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).magnitude;
-
         // The cross product of two vectors.
         public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
 
@@ -174,12 +171,8 @@ namespace UnityEngine
         public static Color white => new Color(1, 1, 1);
         public static Color black => new Color(0, 0, 0);
         public static Color grey => new Color(0.5f, 0.5f, 0.5f);
-        public static Color gray => grey;
         public static Color red => new Color(1, 0, 0);
-        public static Color green => new Color(0, 1, 0);
-        public static Color blue => new Color(0, 0, 1);
         public static Color yellow => new Color(1, 0.92156863f, 0.015686275f);
-        public static Color clear => new Color(0, 0, 0, 0);
 
         public static bool operator ==(Color x, Color y) => x.Equals(y);
         public static bool operator !=(Color x, Color y) => !x.Equals(y);
@@ -224,12 +217,6 @@ namespace UnityEngine
         public static float Pow(float f, float p) => MathF.Pow(f, p);
         // Whether two floats are close.
         public static bool Approximately(float a, float b) => MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), 1e-45f * 8);
-        // The absolute value.
-        public static float Abs(float f) => MathF.Abs(f);
-        // The smaller value.
-        public static float Min(float a, float b) => MathF.Min(a, b);
-        // The larger value.
-        public static float Max(float a, float b) => MathF.Max(a, b);
     }
 
     /// <summary>Random numbers over System.Random, seeded from KINECTRIS_SEED when it is set.</summary>
@@ -252,8 +239,5 @@ namespace UnityEngine
 
         // A float in [min, max].
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)generator.NextDouble() * (maxInclusive - minInclusive);
-
-        // A float in [0, 1].
-        public static float value => (float)generator.NextDouble();
     }
 }

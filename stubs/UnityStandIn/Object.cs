@@ -166,9 +166,6 @@ namespace UnityEngine
         // The first active object with a tag.
         public static GameObject FindGameObjectWithTag(string tag) => Engine.LoadedObjects(false).FirstOrDefault(o => o.tag == tag);
 
-        // The active objects with a tag.
-        public static GameObject[] FindGameObjectsWithTag(string tag) => Engine.LoadedObjects(false).Where(o => o.tag == tag).ToArray();
-
         // The first active object with a name.
         public static GameObject Find(string name) => Engine.LoadedObjects(false).FirstOrDefault(o => o.name == name);
     }

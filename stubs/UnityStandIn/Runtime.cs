@@ -17,9 +17,6 @@ namespace UnityEngine
         /// <summary>The scaled seconds of this frame (the fixed step inside FixedUpdate).</summary>
         public static float deltaTime => inFixedStep ? fixedDeltaTime : frameDeltaTime;
 
-        /// <summary>The real seconds of this frame.</summary>
-        public static float unscaledDeltaTime { get; private set; }
-
         /// <summary>The scaled seconds since the start.</summary>
         public static float time { get; private set; }
 
@@ -38,7 +35,6 @@ namespace UnityEngine
         // Starts a frame of real seconds.
         internal static void Advance(float realSeconds)
         {
-            unscaledDeltaTime = realSeconds;
             frameDeltaTime = realSeconds * timeScale;
             time += frameDeltaTime;
             realtimeSinceStartup += realSeconds;
@@ -47,7 +43,7 @@ namespace UnityEngine
         // Back to the start.
         internal static void Reset()
         {
-            frameDeltaTime = unscaledDeltaTime = time = realtimeSinceStartup = 0;
+            frameDeltaTime = time = realtimeSinceStartup = 0;
             timeScale = 1;
             fixedDeltaTime = 0.02f;
             inFixedStep = false;
@@ -66,7 +62,7 @@ namespace UnityEngine
     public static class Input
     {
         private static readonly HashSet<int> buttonsHeld = new HashSet<int>(), buttonsDown = new HashSet<int>(), buttonsUp = new HashSet<int>();
-        private static readonly HashSet<KeyCode> keysHeld = new HashSet<KeyCode>(), keysDown = new HashSet<KeyCode>(), keysUp = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
 
         /// <summary>The pointer in screen pixels.</summary>
         public static Vector3 mousePosition { get; set; }
@@ -80,17 +76,8 @@ namespace UnityEngine
         // Whether a mouse button went up this frame.
         public static bool GetMouseButtonUp(int button) => buttonsUp.Contains(button);
 
-        // Whether a mouse button is held.
-        public static bool GetMouseButton(int button) => buttonsHeld.Contains(button);
-
         // Whether a key went down this frame.
         public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
-
-        // Whether a key went up this frame.
-        public static bool GetKeyUp(KeyCode key) => keysUp.Contains(key);
-
-        // Whether a key is held.
-        public static bool GetKey(KeyCode key) => keysHeld.Contains(key);
 
         /// <summary>The host presses a mouse button.</summary>
         public static void PressMouseButton(int button)
@@ -106,12 +93,8 @@ namespace UnityEngine
             buttonsUp.Add(button);
         }
 
-        /// <summary>The host presses and releases a key.</summary>
-        public static void TapKey(KeyCode key)
-        {
-            keysDown.Add(key);
-            keysUp.Add(key);
-        }
+        /// <summary>The host presses a key.</summary>
+        public static void TapKey(KeyCode key) => keysDown.Add(key);
 
         // Ends the frame: downs, ups and the wheel last one frame.
         internal static void EndFrame()
@@ -119,7 +102,6 @@ namespace UnityEngine
             buttonsDown.Clear();
             buttonsUp.Clear();
             keysDown.Clear();
-            keysUp.Clear();
             mouseScrollDelta = Vector2.zero;
         }
 
@@ -128,7 +110,6 @@ namespace UnityEngine
         {
             EndFrame();
             buttonsHeld.Clear();
-            keysHeld.Clear();
             mousePosition = Vector3.zero;
         }
     }
@@ -278,9 +259,6 @@ namespace UnityEngine.SceneManagement
 
         /// <summary>Whether the scene is loaded.</summary>
         public bool isLoaded => data is not null && data.isLoaded;
-
-        // Whether this handle names a scene.
-        public bool IsValid() => data is not null;
 
         // The same scene.
         public bool Equals(Scene other) => ReferenceEquals(data, other.data);
