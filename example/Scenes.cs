@@ -144,9 +144,10 @@ namespace Kinectris.Example
             Set(lobbyMenu, "lobbySearchResultId", ids);
             TMP_InputField joinPassword = Input("Join Password", results.transform);
             Set(lobbyMenu, "joinPasswordInputField", joinPassword);
-            Set(lobbyMenu, "joinButton", Button("Join", results.transform, lobbyMenu.OnJoin).gameObject);
+            GameObject join = Button("Join", results.transform, lobbyMenu.OnJoin).gameObject;
+            Set(lobbyMenu, "joinButton", join);
             joinPassword.gameObject.SetActive(false);
-            Find(results.transform, "Join").SetActive(false);
+            join.SetActive(false);
             results.SetActive(false);
             Set(lobbyMenu, "joiningLobbyMessage", Message("Joining Lobby Message", root, "Joining the lobby..."));
 
@@ -241,9 +242,7 @@ namespace Kinectris.Example
                 property.gameObject.SetActive(false);
             }
 
-            GameObject mutatorManagerObject = new GameObject("MutatorManager") { tag = "Mutator Manager" };
-            mutatorManagerObject.AddComponent<MutatorManager>();
-            MutatorManager mutatorManager = mutatorManagerObject.GetComponent<MutatorManager>();
+            MutatorManager mutatorManager = new GameObject("MutatorManager") { tag = "Mutator Manager" }.AddComponent<MutatorManager>();
 
             GameOverMenu gameOverMenu = Ui("Game Over Menu", canvas.transform, new Vector2(960, 540), new Vector2(0, 0)).AddComponent<GameOverMenu>();
             GameObject statisticsPanel = BuildStatistics(gameOverMenu);
@@ -252,17 +251,17 @@ namespace Kinectris.Example
             Player circle = BuildPlayer("Circle", 1, new Color(0.0f, 0.5f, 1.0f), sidePanel.transform, gameOverMenu);
 
             GameObject squash = Effect("Squash Effect");
-            GameObject block = CounterPrefab<Counter>("Floating Block", "Floating Block", Counter.CounterTypes.Obstacle, 0.5f, GravityMutator.GravityStrengths.Strong, squash);
-            FloatingBlocksMutator floatingBlocks = MutatorObject<FloatingBlocksMutator>("Floating Blocks", "FloatingBlocksMutator", "Floating Block", sidePanel.transform, mutatorManager, tileSprite, tickSprite);
+            GameObject block = CounterPrefab(typeof(Counter), "Floating Block", "Floating Block", Counter.CounterTypes.Obstacle, 0.5f, GravityMutator.GravityStrengths.Strong, squash);
+            FloatingBlocksMutator floatingBlocks = MutatorObject<FloatingBlocksMutator>("Floating Blocks", "FloatingBlocksMutator", "Floating Block", sidePanel.transform, tileSprite, tickSprite);
             Set(floatingBlocks, "floatingBlockPrefab", block);
             Set(floatingBlocks, "spawnPercentageSlider", MutatorSlider("Floating Blocks Spawn Percentage", sidePanel.transform, 0, 100, 10, () => floatingBlocks.SetSpawnPercentage()));
 
-            BridgeGapMutator bridgeGap = PowerUpMutator<BridgeGapMutator>("Bridge Gap", "BridgeGapMutator", "BridgeGap", sidePanel.transform, mutatorManager, tileSprite, tickSprite, squash, "bridgeGapPrefab", "crossesBridgeGapImage", "circlesBridgeGapImage");
+            BridgeGapMutator bridgeGap = PowerUpMutator<BridgeGapMutator>("Bridge Gap", "BridgeGapMutator", "BridgeGap", sidePanel.transform, tileSprite, tickSprite, squash, "bridgeGapPrefab", "crossesBridgeGapImage", "circlesBridgeGapImage");
             Set(bridgeGap, "spawnPercentageSlider", MutatorSlider("Bridge Gap Spawn Percentage", sidePanel.transform, 0, 100, 5, () => bridgeGap.SetSpawnPercentage()));
-            BombMutator bomb = PowerUpMutator<BombMutator>("Bomb", "BombMutator", "Bomb", sidePanel.transform, mutatorManager, tileSprite, tickSprite, squash, "bombCounterPrefab", "crossesBombImage", "circlesBombImage");
-            GravityMutator gravity = MutatorObject<GravityMutator>("Gravity", "GravityMutator", "", sidePanel.transform, mutatorManager, tileSprite, tickSprite);
+            BombMutator bomb = PowerUpMutator<BombMutator>("Bomb", "BombMutator", "Bomb", sidePanel.transform, tileSprite, tickSprite, squash, "bombCounterPrefab", "crossesBombImage", "circlesBombImage");
+            GravityMutator gravity = MutatorObject<GravityMutator>("Gravity", "GravityMutator", "", sidePanel.transform, tileSprite, tickSprite);
             Set(gravity, "gravityStrengthSlider", MutatorSlider("Gravity Strength", sidePanel.transform, 0, 1, 0, () => gravity.SetGravityStrength()));
-            FlingMutator fling = PowerUpMutator<FlingMutator>("Fling", "FlingMutator", "Fling", sidePanel.transform, mutatorManager, tileSprite, tickSprite, squash, "flingCounterPrefab", "crossesFlingImage", "circlesFlingImage");
+            FlingMutator fling = PowerUpMutator<FlingMutator>("Fling", "FlingMutator", "Fling", sidePanel.transform, tileSprite, tickSprite, squash, "flingCounterPrefab", "crossesFlingImage", "circlesFlingImage");
             Button("Regenerate", sidePanel.transform, mutatorManager.OnRegenerateMutators);
 
             new GameObject("Timeline", typeof(Timeline)) { tag = "Timeline" };
@@ -328,7 +327,7 @@ namespace Kinectris.Example
         private static Player BuildPlayer(string name, int index, Color colour, Transform panel, GameOverMenu gameOverMenu)
         {
             Player player = new GameObject(name, typeof(AudioSource)) { tag = name + " Player" }.AddComponent<Player>();
-            GameObject counter = CounterPrefab<Counter>(name + " Counter", name, Counter.CounterTypes.Player, 1f, GravityMutator.GravityStrengths.Weak, Effect("Squash Effect"));
+            GameObject counter = CounterPrefab(typeof(Counter), name + " Counter", name, Counter.CounterTypes.Player, 1f, GravityMutator.GravityStrengths.Weak, Effect("Squash Effect"));
             counter.tag = name;
             Set(player, "playerName", name);
             Set(player, "index", index);
@@ -348,7 +347,7 @@ namespace Kinectris.Example
         }
 
         // A counter prefab: body, solid collider a little smaller than a cell, sound, trail, sprite and network object.
-        private static GameObject CounterPrefab<T>(string name, string counterName, Counter.CounterTypes type, float mass, GravityMutator.GravityStrengths strength, GameObject squashEffect) where T : Counter
+        private static GameObject CounterPrefab(Type counterClass, string name, string counterName, Counter.CounterTypes type, float mass, GravityMutator.GravityStrengths strength, GameObject squashEffect)
         {
             GameObject prefab = Engine.NewPrefab(name, typeof(Rigidbody2D), typeof(BoxCollider2D), typeof(AudioSource), typeof(SpriteRenderer), typeof(NetworkObject));
             prefab.tag = name;
@@ -357,7 +356,7 @@ namespace Kinectris.Example
             Sprite sprite = Blank(counterName);
             prefab.GetComponent<SpriteRenderer>().sprite = sprite;
             new GameObject("Trail", typeof(TrailRenderer)).transform.SetParent(prefab.transform, false);
-            T counter = prefab.AddComponent<T>();
+            Component counter = prefab.AddComponent(counterClass);
             Set(counter, "counterName", counterName);
             Set(counter, "counterType", type);
             Set(counter, "kinematicMass", mass);
@@ -372,7 +371,7 @@ namespace Kinectris.Example
         }
 
         // A mutator: its object (tagged as MutatorManager finds it), toggle button and sprites.
-        private static T MutatorObject<T>(string name, string tag, string counterTag, Transform panel, MutatorManager mutatorManager, Sprite tileSprite, Sprite tickSprite) where T : Mutator
+        private static T MutatorObject<T>(string name, string tag, string counterTag, Transform panel, Sprite tileSprite, Sprite tickSprite) where T : Mutator
         {
             T mutator = new GameObject(name + " Mutator", typeof(AudioSource)) { tag = tag }.AddComponent<T>();
             Set(mutator, "mutatorName", name);
@@ -387,12 +386,11 @@ namespace Kinectris.Example
         }
 
         // A power-up mutator: its counter prefab, the players' icons, sound and effect.
-        private static T PowerUpMutator<T>(string name, string tag, string counterTag, Transform panel, MutatorManager mutatorManager, Sprite tileSprite, Sprite tickSprite, GameObject squash, string prefabField, string crossIconField, string circleIconField) where T : Mutator
+        private static T PowerUpMutator<T>(string name, string tag, string counterTag, Transform panel, Sprite tileSprite, Sprite tickSprite, GameObject squash, string prefabField, string crossIconField, string circleIconField) where T : Mutator
         {
-            T mutator = MutatorObject<T>(name, tag, counterTag, panel, mutatorManager, tileSprite, tickSprite);
+            T mutator = MutatorObject<T>(name, tag, counterTag, panel, tileSprite, tickSprite);
             Type counterType = typeof(T) == typeof(BombMutator) ? typeof(BombCounter) : typeof(T) == typeof(FlingMutator) ? typeof(FlingCounter) : typeof(BridgeGapCounter);
-            GameObject prefab = (GameObject)typeof(Scenes).GetMethod(nameof(CounterPrefab), BindingFlags.NonPublic | BindingFlags.Static).MakeGenericMethod(counterType)
-                .Invoke(null, new object[] { name + " Counter", name, Counter.CounterTypes.PowerUp, 0.5f, GravityMutator.GravityStrengths.Strong, squash });
+            GameObject prefab = CounterPrefab(counterType, name + " Counter", name, Counter.CounterTypes.PowerUp, 0.5f, GravityMutator.GravityStrengths.Strong, squash);
             prefab.tag = counterTag;
             Set(mutator, prefabField, prefab);
             foreach (var (field, player) in new[] { (crossIconField, "Cross"), (circleIconField, "Circle") })
@@ -519,9 +517,6 @@ namespace Kinectris.Example
             trigger.triggers.Add(enterEntry);
             trigger.triggers.Add(exitEntry);
         }
-
-        // A named child.
-        private static GameObject Find(Transform parent, string name) => parent.Cast<Transform>().First(t => t.name == name).gameObject;
 
         // A blank placeholder sprite.
         private static Sprite Blank(string name, int width = 4, int height = 4)

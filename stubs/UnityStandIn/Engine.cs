@@ -120,7 +120,6 @@ namespace UnityEngine
             RunCoroutines(false);
             Context.Pump();
             Broadcast("LateUpdate");
-            UI.LayoutGroup.LayoutAll(LoadedObjects(false));
             ProcessDestroyQueue();
             Input.EndFrame();
         }
@@ -514,13 +513,7 @@ namespace UnityEngine
         private static GameObject CloneHierarchy(GameObject source, SceneData scene, Dictionary<Object, Object> map)
         {
             bool isRect = source.transform is RectTransform;
-            SceneData saved = building;
-            bool savedPrefab = prefabMode;
-            prefabMode = false;
-            building = scene;
             GameObject clone = isRect ? new GameObject(source.name, typeof(RectTransform)) : new GameObject(source.name);
-            building = saved;
-            prefabMode = savedPrefab;
             clone.sceneData = scene;
             clone.tag = source.tag;
             clone.activeSelfValue = source.activeSelfValue;

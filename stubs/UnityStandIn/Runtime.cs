@@ -61,7 +61,7 @@ namespace UnityEngine
     /// <summary>Mouse and keyboard as the host sets them; downs and ups last one frame.</summary>
     public static class Input
     {
-        private static readonly HashSet<int> buttonsHeld = new HashSet<int>(), buttonsDown = new HashSet<int>(), buttonsUp = new HashSet<int>();
+        private static readonly HashSet<int> buttonsDown = new HashSet<int>(), buttonsUp = new HashSet<int>();
         private static readonly HashSet<KeyCode> keysDown = new HashSet<KeyCode>();
 
         /// <summary>The pointer in screen pixels.</summary>
@@ -80,18 +80,10 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => keysDown.Contains(key);
 
         /// <summary>The host presses a mouse button.</summary>
-        public static void PressMouseButton(int button)
-        {
-            buttonsHeld.Add(button);
-            buttonsDown.Add(button);
-        }
+        public static void PressMouseButton(int button) => buttonsDown.Add(button);
 
         /// <summary>The host releases a mouse button.</summary>
-        public static void ReleaseMouseButton(int button)
-        {
-            buttonsHeld.Remove(button);
-            buttonsUp.Add(button);
-        }
+        public static void ReleaseMouseButton(int button) => buttonsUp.Add(button);
 
         /// <summary>The host presses a key.</summary>
         public static void TapKey(KeyCode key) => keysDown.Add(key);
@@ -109,7 +101,6 @@ namespace UnityEngine
         internal static void Reset()
         {
             EndFrame();
-            buttonsHeld.Clear();
             mousePosition = Vector3.zero;
         }
     }

@@ -161,21 +161,6 @@ namespace UnityEngine.UI
     public abstract class LayoutGroup : Behaviour
     {
         public RectOffset padding = new RectOffset();
-
-        // Places the children.
-        internal abstract void Layout();
-
-        // Places the children of every active layout group.
-        internal static void LayoutAll(IEnumerable<GameObject> objects)
-        {
-            foreach (LayoutGroup group in objects.SelectMany(o => o.components.OfType<LayoutGroup>()).ToArray())
-            {
-                if (group.enabledValue)
-                {
-                    group.Layout();
-                }
-            }
-        }
     }
 
     /// <summary>Lays out its active children in a grid, row by row from the top left, constraintCount columns.</summary>
@@ -189,8 +174,9 @@ namespace UnityEngine.UI
         public Constraint constraint = Constraint.FixedColumnCount;
         public int constraintCount = 2;
 
-        // Places the active children: the first cell's centre sits at the group's position, moved by the padding.
-        internal override void Layout()
+        /// <summary>Places the active children now (the host calls it once a scene is built): the first cell's centre sits at
+        /// the group's position, moved by the padding.</summary>
+        public void LayoutNow()
         {
             Transform[] children = transform.children.Where(c => c.gameObject.activeSelf).ToArray();
             for (int i = 0; i < children.Length; i++)
@@ -200,9 +186,6 @@ namespace UnityEngine.UI
                 children[i].localPosition = new Vector3(padding.left - padding.right + column * (cellSize.x + spacing.x), padding.bottom - padding.top - row * (cellSize.y + spacing.y), children[i].localPosition.z);
             }
         }
-
-        /// <summary>Lays the children out now (the host calls it once a scene is built).</summary>
-        public void LayoutNow() => Layout();
     }
 
     /// <summary>Finds the active UI elements under a pointer.</summary>
