@@ -182,7 +182,7 @@ namespace Kinectris.Example
             _ => throw new ArgumentException($"unknown mouse button '{name}'"),
         };
 
-        /// <summary>What a player would see: the open menus and panels, the texts, buttons, toggles, sliders, and the board.</summary>
+        /// <summary>What a player would see: the open menus and panels, the texts, buttons, toggles, sliders, scroll bars, and the board.</summary>
         public string Show()
         {
             StringBuilder screen = new StringBuilder();
@@ -229,6 +229,10 @@ namespace Kinectris.Example
                 if (o.GetComponent<Slider>() is Slider slider)
                 {
                     screen.AppendLine($"  {o.name} slider: {slider.value}");
+                }
+                if (o.GetComponent<Scrollbar>() is Scrollbar scrollbar)
+                {
+                    screen.AppendLine($"  {o.name} scrollbar: {scrollbar.value}");
                 }
                 if (o.GetComponent<TMP_InputField>() is TMP_InputField field)
                 {

@@ -93,6 +93,7 @@ namespace Kinectris.Tests
             Assert.Equal(0, scrollbar.value);
             game.Do("hover Statistics Scroll Zone", "scroll -1");
             Assert.Equal(0.5f, scrollbar.value);
+            Assert.Contains("Statistics Scroll Zone scrollbar: 0.5\n", game.Screen);
             Assert.Equal(top + 100, list.localPosition.y, 3);
             game.Do("scroll -1", "scroll -1");
             Assert.Equal(1, scrollbar.value);
