@@ -73,6 +73,11 @@ namespace Kinectris.Tests
             Lobby stored = Stored(GameLobby.Singleton.ConnectedLobby.Id);
             Assert.Equal(("Alpha Lobby", true, me, "3370"), (stored.Name, stored.HasPassword, stored.HostId, stored.Data["Game Version"].Value));
             Assert.Equal(new[] { me }, stored.Players.Select(p => p.Id));
+
+            // A second matchmaking system, as a scene that holds one brings, is destroyed and leaves the hosted session running.
+            new UnityEngine.GameObject("MatchmakingSystem").AddComponent<MatchmakingSystem>();
+            game.Host.Frame();
+            Assert.True(Unity.Netcode.NetworkManager.Singleton.IsHost && MatchmakingSystem.IsOnline);
         }
 
         // A name that another lobby uses, in any case, is refused, and Confirm waits out its cooldown.

@@ -122,6 +122,13 @@ public class MatchmakingSystem : NetworkBehaviour
     public override void OnDestroy()
     {
         base.OnDestroy();
+
+        // A duplicate destroyed in Awake leaves the singleton's network session alone.
+        if (Singleton != this)
+        {
+            return;
+        }
+
         DisconnectClient?.Invoke(PlayerNetworkId);
         StopAllCoroutines();
         DisposeNetworkDriverData();
@@ -184,9 +191,14 @@ public class MatchmakingSystem : NetworkBehaviour
             return;
         }
         
+        // Remove the callbacks of an earlier host or join before registering them again.
+        NetworkManager.OnClientConnectedCallback -= AnotherClientConnected;
         NetworkManager.OnClientConnectedCallback += AnotherClientConnected;
+        NetworkManager.OnClientDisconnectCallback -= AnotherClientDisconnected;
         NetworkManager.OnClientDisconnectCallback += AnotherClientDisconnected;
+        NetworkManager.SceneManager.OnLoadEventCompleted -= SceneLoadEventCompleted;
         NetworkManager.SceneManager.OnLoadEventCompleted += SceneLoadEventCompleted;
+        NetworkManager.SceneManager.OnLoad -= SceneLoadEventStarted;
         
         if (IsJoiningClient) 
         {
@@ -434,24 +446,31 @@ public class MatchmakingSystem : NetworkBehaviour
         authenticationInProgress = true;
         var initializationOptions = new InitializationOptions();
         
-        if (UnityServices.State == ServicesInitializationState.Uninitialized) 
+        // A failed initialisation or sign-in still ends this attempt, so that a later call can sign in.
+        try
         {
-            await UnityServices.InitializeAsync(initializationOptions);
+            if (UnityServices.State == ServicesInitializationState.Uninitialized) 
+            {
+                await UnityServices.InitializeAsync(initializationOptions);
+            }
+            
+            if (AuthenticationService.Instance == null)
+            {
+                authenticationInProgress = false;
+                return;
+            }
+            
+            if (AuthenticationService.Instance.IsSignedIn == false) 
+            {
+                await AuthenticationService.Instance.SignInAnonymouslyAsync();
+            }
+            
+            PlayerId = AuthenticationService.Instance.PlayerId;
         }
-        
-        if (AuthenticationService.Instance == null)
+        finally
         {
             authenticationInProgress = false;
-            return;
         }
-        
-        if (AuthenticationService.Instance.IsSignedIn == false) 
-        {
-            await AuthenticationService.Instance.SignInAnonymouslyAsync();
-        }
-        
-        PlayerId = AuthenticationService.Instance.PlayerId;
-        authenticationInProgress = false;
     }
     
     public async Task<Lobby> HostGame(string lobbyName, string lobbyPassword)
@@ -919,6 +938,9 @@ public class MatchmakingSystem : NetworkBehaviour
                     UnloadScene(scenes.Key, false);
                 }
             }
+
+            // Forget the scenes that have now been unloaded.
+            scenesToUnload.RemoveAll(scenes => scenes.Value == loadedScenesName);
         }
     }
 

@@ -31,6 +31,9 @@ public class GameLobby : NetworkBehaviour
     public override void OnDestroy()
     {
         base.OnDestroy();
+
+        // A duplicate destroyed in Awake has no connection of its own to end.
+        if (Singleton != this) { return; }
         
         Disconnect();
 
@@ -142,7 +145,7 @@ public class GameLobby : NetworkBehaviour
             },
         };
 
-        ConnectedLobby = await LobbyService.Instance.UpdatePlayerAsync(ConnectedLobby.Id, playerName, updatedPlayerOtions);
+        ConnectedLobby = await LobbyService.Instance.UpdatePlayerAsync(ConnectedLobby.Id, matchmakingSystem.PlayerId, updatedPlayerOtions);
 
         return true;
     }
@@ -279,16 +282,20 @@ public class GameLobby : NetworkBehaviour
     private void InitialiseNetworkVariables()
     {   // Subscribe local functions to matchmaking system callbacks.
         if (matchmakingSystem)
-        {   // Add functions to cause the lobby to disconnect.
+        {   // Add functions to cause the lobby to disconnect (once, whatever the earlier hosts or joins).
+            matchmakingSystem.DisconnectClient -= ThisClientDisconnected;
             matchmakingSystem.DisconnectClient += ThisClientDisconnected;
         }
 
-        // Subscribe local functions to network manager callbacks.
+        // Subscribe local functions to network manager callbacks, removing those of an earlier host or join first.
         if (NetworkManager)
         {
+            NetworkManager.OnClientConnectedCallback -= AnotherClientConnected;
             NetworkManager.OnClientConnectedCallback += AnotherClientConnected;
+            NetworkManager.OnClientDisconnectCallback -= AnotherClientDisconnected;
             NetworkManager.OnClientDisconnectCallback += AnotherClientDisconnected;
 
+            NetworkManager.SceneManager.OnLoadEventCompleted -= SceneLoadEventCompleted;
             NetworkManager.SceneManager.OnLoadEventCompleted += SceneLoadEventCompleted;
         }
     }
@@ -327,7 +334,7 @@ public class GameLobby : NetworkBehaviour
                 pollLobbyCoroutine = null;
             }
 
-            yield return null;
+            yield break;
         }
 
         timeSinceLastPoll = Time.time;
@@ -350,7 +357,12 @@ public class GameLobby : NetworkBehaviour
 
         if (ConnectedLobby == null) return;
 
-        ConnectedLobby = await LobbyService.Instance.GetLobbyAsync(ConnectedLobby.Id);
+        Lobby refreshedLobby = await LobbyService.Instance.GetLobbyAsync(ConnectedLobby.Id);
+
+        // A lobby left while it was being fetched stays left.
+        if (ConnectedLobby == null) return;
+
+        ConnectedLobby = refreshedLobby;
 
         CheckEveryoneIsReady();
 
