@@ -240,6 +240,27 @@ namespace Kinectris.Tests
             Assert.False(Game.CounterAt(36 + a));
         }
 
+        // Under gravity a counter thrown straight up into the ceiling falls back: it stops where it rests, not where it turns.
+        [Fact]
+        public void AFlungCounterUnderGravityStopsOnlyWhereItRests()
+        {
+            using Game game = new Game();
+            game.StartLocalMatch();
+            game.Do("click Fling", "click Gravity");
+            Game.Manager.PlaceCounter(36);
+            Counter flung = Game.CounterAt(36);
+            Game.Manager.WhoseTurnIsIt.Collect(Mutators.FlingPowerUp);
+            game.Do("mouse 760 190");
+            bool placed = false;
+            Mutators.FlingPowerUp.Use(36, ref placed);
+            for (int frame = 0; flung.IsMoving && frame < 1000; frame++)
+            {
+                Engine.Frame(0.01f);
+            }
+            Assert.False(flung.IsMoving);
+            Assert.Same(flung, Game.CounterAt(36));
+        }
+
         // The bridge gap is valid between counters or a counter and the edge, even over a gap, not beside an empty cell;
         // its tiles light exactly those cells, and only for a player who holds it.
         [Fact]

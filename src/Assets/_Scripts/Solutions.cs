@@ -434,7 +434,8 @@ public class Solutions : NetworkBehaviour
 
         foreach (var itr in collections)
         {
-            arrayMatch = true;
+            // A sequence of another length is another line.
+            arrayMatch = itr.Length == sequence.Length;
 
             for (int s = 0; s < itr.Length; s++)
             {

@@ -43,7 +43,9 @@ public class MainMenuBackground : MonoBehaviour
 
             if (backgroundCounters[backgroundCounters.Length - 1])
             {
-                MoveCounter(spawnPosition);
+                // Leave a counter that is still falling on screen as it is.
+                if (!MoveCounter(spawnPosition))
+                    return;
                 backgroundCounters[backgroundCounterIndex].GetComponent<Image>().sprite = countersToSpawn[spriteIndex];
 
                 backgroundCounterIndex++;
@@ -64,15 +66,17 @@ public class MainMenuBackground : MonoBehaviour
         backgroundCounters[backgroundCounterIndex] = counter.GetComponent<BackgroundCounter>();
     }
 
-    private void MoveCounter(Vector2 spawnPosition)
+    // Moves the next counter back on screen; false while it is still on screen.
+    private bool MoveCounter(Vector2 spawnPosition)
     {
         if (!(backgroundCounterIndex < backgroundCounters.Length))
         {
             backgroundCounterIndex = 0;
         }
         if (backgroundCounters[backgroundCounterIndex].IsOnScreen)
-            return;
+            return false;
 
         backgroundCounters[backgroundCounterIndex].MoveOnScreen(spawnPosition);
+        return true;
     }
 }

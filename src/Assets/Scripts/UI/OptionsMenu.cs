@@ -35,6 +35,8 @@ public class OptionsMenu : Menu
 
     protected override void Awake()
     {
+        base.Awake();
+
         LoadSettings();
     }
 

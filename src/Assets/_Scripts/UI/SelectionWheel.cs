@@ -84,8 +84,8 @@ public class SelectionWheel : NetworkBehaviour
     {
         foreach (var option in options)
         {
-            // Get the power up this player (whose turn it currently is) has, of the type option >>SELECTED<< in the wheel.
-            var powerUp = gameManager.WhoseTurnIsIt.PowerUps[option.Value.PowerUpIndex];
+            // Get the power up this player (whose turn it currently is, or the local player online) has, of the type option >>SELECTED<< in the wheel.
+            var powerUp = (MatchmakingSystem.IsOnline ? gameManager.ChosenPlayer : gameManager.WhoseTurnIsIt).PowerUps[option.Value.PowerUpIndex];
             
             // That power up exists (this player has the selected power up as one of theirs)
             if(powerUp != null)

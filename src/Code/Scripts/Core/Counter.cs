@@ -193,6 +193,12 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
 
         }
 
+        // A destroyed counter no longer moves down at the end of each turn.
+        if (gameManager)
+        {
+            gameManager.EndTurnEvent -= MoveDown;
+        }
+
         // Remove itself from the list of all counters.
         if (allCounters.Contains(this))
         {
@@ -563,7 +569,10 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
                 break;
             case MovementType.LerpingKinematic:
                 SetAsStationary();
-                movementState.Value = MovementType.LerpingKinematic;
+                if (!MatchmakingSystem.IsJoiningClient)
+                {
+                    movementState.Value = MovementType.LerpingKinematic;
+                }
                 break;
             default:
                 SetAsStationary();
@@ -1057,7 +1066,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
             mutatorManager.GravityMutator.IsEnabled &&
             VelocityIsZero &&
             ((!mostRecentParentTile || !mostRecentParentTile.Down.cell || mostRecentParentTile.Down.cell.Counter) || 
-            Vector2.Distance(Rigidbody2D.position, mostRecentParentTile.transform.position) >= 0f ||
+            Vector2.Distance(Rigidbody2D.position, mostRecentParentTile.transform.position) <= 0.01f ||
             IsTethered))
         {
             return true;

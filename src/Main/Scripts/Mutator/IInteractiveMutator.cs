@@ -49,7 +49,7 @@ namespace MutatorNamespace
         
         public bool ShouldSpawn(bool isEnabled, int spawnChance, int nextPlayersIndex)
         {
-            if (!isEnabled || PreviousPlayerToGetPowerUp == nextPlayersIndex || Random.Range(0, 100) > spawnChance)
+            if (!isEnabled || PreviousPlayerToGetPowerUp == nextPlayersIndex || Random.Range(0, 100) >= spawnChance)
             {
                 return false;
             }
@@ -63,7 +63,7 @@ namespace MutatorNamespace
         {
             if (!gameManager)
             {
-                gameManager = GameObject.FindGameObjectWithTag("Game Manager").GetComponent<GameManager>();
+                gameManager = GameObject.FindGameObjectWithTag("Game Manager")?.GetComponent<GameManager>();
             }
             if (!gameManager)
             {

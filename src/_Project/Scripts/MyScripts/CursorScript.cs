@@ -14,7 +14,15 @@ public class CursorScript : NetworkBehaviour
 
     public override void OnDestroy()
     {
+        base.OnDestroy();
+
         Cursor.SetCursor(defaultCursor, Vector2.zero, CursorMode.ForceSoftware);
+
+        if (gameManager)
+        {
+            gameManager.EndTurnEvent -= UpdateCursor;
+            gameManager.GameResetEvent.RemoveListener(UpdateCursor);
+        }
     }
 
     public void ToggleHelperIcon(bool enabled)
@@ -67,7 +75,7 @@ public class CursorScript : NetworkBehaviour
 
     private void UpdateHelperIconsPosition()
     {
-        if (!cursorHelperIcon.enabled)
+        if (!cursorHelperIcon || !cursorHelperIcon.enabled)
             return;
 
         Vector3 offset = new Vector3(25, 5, 0);

@@ -375,6 +375,7 @@ public class GameManager : NetworkBehaviour
         GameOver = false;
         
         whoseTurnIsIt = Cross;
+        NextPlayersTurn = Circle.Index;
 
         Turn = 1;
         currentTurnNumber.text = Turn.ToString();

@@ -76,8 +76,8 @@ public class LoadingBlock : MonoBehaviour
     //Called on the first frame update.
     void Start() => FindComponents();
 
-    //Called every frame.
-    void Update() => MoveLoadingBlock();
+    //Called every frame; finds the loading screen again if another block's destruction cleared it.
+    void Update() { FindComponents(); MoveLoadingBlock(); }
 
     void OnDestroy() => loadingScreen = null;
 
