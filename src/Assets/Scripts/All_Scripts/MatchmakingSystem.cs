@@ -456,7 +456,6 @@ public class MatchmakingSystem : NetworkBehaviour
             
             if (AuthenticationService.Instance == null)
             {
-                authenticationInProgress = false;
                 return;
             }
             
