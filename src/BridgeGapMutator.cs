@@ -9,15 +9,15 @@ using MutatorNamespace;
 public class BridgeGapMutator : Mutator, IInteractiveMutator, IMutatorSlider
 {
     const InteractiveTypes interactiveType = InteractiveTypes.BridgeGapMutator;
-    public InteractiveTypes InteractiveType { get => InteractiveTypes.BridgeGapMutator; set {; } }
+    public InteractiveTypes InteractiveType { get => interactiveType; set { } }
 
-    public int PowerUpIndex { get => 0; set {; } }
+    public int PowerUpIndex { get => 0; set { } }
 
-    public int SpawnChance { get => spawnChance; set {; } }
+    public int SpawnChance { get => spawnChance; set { } }
     private int spawnChance = 5;
 
-    public Image CrossesPowerUpIcon { get => crossesBridgeGapImage; set {; } }
-    public Image CirclesPowerUpIcon { get => circlesBridgeGapImage; set {; } }
+    public Image CrossesPowerUpIcon { get => crossesBridgeGapImage; set { } }
+    public Image CirclesPowerUpIcon { get => circlesBridgeGapImage; set { } }
 
     [field: SerializeField] public int PreviousPlayerToGetPowerUp { get; set; } = -1;
 
@@ -30,21 +30,21 @@ public class BridgeGapMutator : Mutator, IInteractiveMutator, IMutatorSlider
 
     [SerializeField, Tooltip("The sound to play when the mutator's power-up is used.")]
     private AudioClip onUseSound = null;
-    public AudioClip OnUseSound { get => onUseSound; set {; } }
+    public AudioClip OnUseSound { get => onUseSound; set { } }
 
     [SerializeField, Tooltip("The particle effect to spawn when the mutator is used.")]
     private GameObject onUseParticleEffect = null;
-    public GameObject OnUseParticleEffect { get => onUseParticleEffect; set {; } }
+    public GameObject OnUseParticleEffect { get => onUseParticleEffect; set { } }
 
     [SerializeField]
     private Slider spawnPercentageSlider = null;
-    public Slider Slider { get => spawnPercentageSlider; set {; } }
+    public Slider Slider { get => spawnPercentageSlider; set { } }
 
     private TextMeshProUGUI sliderText = null;
-    public TextMeshProUGUI SliderText { get => sliderText; set {; } }
+    public TextMeshProUGUI SliderText { get => sliderText; set { } }
 
     private string sliderTextSuffix = "%";
-    public string SliderTextSuffix { get => sliderTextSuffix; set {; } }
+    public string SliderTextSuffix { get => sliderTextSuffix; set { } }
 
     public override void ResetMutator()
     {
@@ -444,7 +444,7 @@ public class BridgeGapMutator : Mutator, IInteractiveMutator, IMutatorSlider
             }
 
             bool shouldFall = true;
-            int activeTetherCounter = 0;
+            int activeTetherCount = 0;
 
             Counter counterBelow = originCounter.ParentTile?.Down.cell?.Counter;
             bool shouldSquishCounterBelow = false;
@@ -526,20 +526,20 @@ public class BridgeGapMutator : Mutator, IInteractiveMutator, IMutatorSlider
                 if (!shouldFall || (directlyAboveOrBelow && AllTethersSurpassedTargetLength()))
                 {
                     modifiedTetherData.anchored = true;
-                    ++activeTetherCounter;
+                    ++activeTetherCount;
                 }
 
                 Tethers[i] = modifiedTetherData;
 
                 // Prevent a counter from falling altogether, if two counters are tethered to the same one
-                if (activeTetherCounter >= 2)
+                if (activeTetherCount >= 2)
                 {
                     HeldInPlaceByTethers = true;
                     shouldFall = false;
                 }
             }
 
-            if (HeldInPlaceByTethers || (counterBelow && (!(shouldSquishCounterBelow || originCounter.ShouldSquahCounterBelow()) || (shouldSquishCounterBelow && !counterBelow.IsMoving))))
+            if (HeldInPlaceByTethers || (counterBelow && (!(shouldSquishCounterBelow || originCounter.ShouldSquashCounterBelow()) || (shouldSquishCounterBelow && !counterBelow.IsMoving))))
                 return false;
 
             if (shouldFall)
@@ -569,8 +569,8 @@ public class BridgeGapMutator : Mutator, IInteractiveMutator, IMutatorSlider
             verticalRoundedDotProduct = Mathf.Clamp01(verticalRoundedDotProduct);
             float minLength = tether.targetTetherLength > Cell.DiagonalDistance ? Cell.DiagonalDistance : tether.targetTetherLength;
             float maxLength = tether.targetTetherLength < Cell.DiagonalDistance ? Cell.DiagonalDistance : tether.targetTetherLength;
-            float modifiedTargetLenght = Mathf.Lerp(minLength, maxLength, verticalRoundedDotProduct);
-            if (tether.DistanceToOrigin >= modifiedTargetLenght || Mathf.Approximately(tether.DistanceToOrigin, modifiedTargetLenght))
+            float modifiedTargetLength = Mathf.Lerp(minLength, maxLength, verticalRoundedDotProduct);
+            if (tether.DistanceToOrigin >= modifiedTargetLength || Mathf.Approximately(tether.DistanceToOrigin, modifiedTargetLength))
                 return true;
 
             return false;

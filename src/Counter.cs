@@ -163,7 +163,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     // The total lerp, from minimumLerpTotal to maximumLerpTotal, that has been completed thus far.
     protected float lerpTotal = minimumLerpTotal;
     // The counter's lerping coroutine.
-    protected Coroutine lerpToPoisitionCoroutine = null;
+    protected Coroutine lerpToPositionCoroutine = null;
     // The counter's associated line renderer.
     public LineRenderer LineRenderer {get; set;} = null;
 
@@ -371,8 +371,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     {
         for (int i = 0; i < allCounters.Count; i++)
         {
-            Counter counter = allCounters[i];
-            Destroy(counter.gameObject);
+            Destroy(allCounters[i].gameObject);
         }
     }
 
@@ -508,7 +507,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
         trailRenderer.emitting = true;
 
         // Start lerping the counter's position.
-        lerpToPoisitionCoroutine = StartCoroutine(LerpToPostion());
+        lerpToPositionCoroutine = StartCoroutine(LerpToPosition());
     }
 
     // Determines whether or not the counter should fall.
@@ -525,7 +524,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
             return true;
         }
         // If there's a counter below that should be squashed, do that instead.
-        if(ShouldSquahCounterBelow())
+        if(ShouldSquashCounterBelow())
         {
             return true;
         }
@@ -533,7 +532,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     }
 
     // Determines whether or not the counter below should be squashed by this counter.
-    public bool ShouldSquahCounterBelow()
+    public bool ShouldSquashCounterBelow()
     {
         // If the counter falls into another counter of the same gravity strength or below, and the counter it falls into is stationary, then:
         if (UseGravity() &&
@@ -647,8 +646,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     public void PlaySpawnSound()
     {
         audioSource.clip = spawnSound;
-        float volume = OptionsMenu.SFXVolume;
-        audioSource.volume = volume;
+        audioSource.volume = OptionsMenu.SFXVolume;
         audioSource.Play();
     }
 
@@ -718,7 +716,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     [ClientRpc]
     protected void AssignToTileNonHostClientRpc(int tileIndex)
     {
-        // Host client2 already handled this, so if we let it continue, there would be an infinite loop.
+        // Host client already handled this, so if we let it continue, there would be an infinite loop.
         if (MatchmakingSystem.IsHostClient)
         {
             return;
@@ -732,7 +730,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     [ClientRpc]
     protected void UnassignFromTileNonHostClientRpc()
     {
-        // Host client2 already handled this, so if we let it continue, there would be an infinite loop.
+        // Host client already handled this, so if we let it continue, there would be an infinite loop.
         if (MatchmakingSystem.IsHostClient)
         {
             return;
@@ -752,7 +750,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     // Correctable gravity counters.
     protected virtual bool IsStationary()
     {
-        if (IsStationaryDuringCorrectedGravility() || IsStationaryDuringUncorrectedGravity())
+        if (IsStationaryDuringCorrectedGravity() || IsStationaryDuringUncorrectedGravity())
         {
             return true;
         }
@@ -817,7 +815,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
             // If the counter is currently moving whatsoever, then it should either be locked into place or have the condition to stop falling tested.
             case MovementType.MovingDynamic:
                 // Counter has to be squashed prior to stop checks, so that LockCounterIntoPlace isn't called before the squash.
-                if (ShouldSquahCounterBelow())
+                if (ShouldSquashCounterBelow())
                 {
                     SquashCounterBelow();
                 }
@@ -899,7 +897,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     [ClientRpc]
     private void PlaySquashAudioNonHostClientRpc()
     {
-        // Host client2 already handled this, so if we let it continue, there would be an infinite loop.
+        // Host client already handled this, so if we let it continue, there would be an infinite loop.
         if (MatchmakingSystem.IsHostClient)
         {
             return;
@@ -931,7 +929,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     [ClientRpc]
     private void PlaySquashVFXNonHostClientRpc(int squashTileIndex)
     {
-        // Host client2 already handled this, so if we let it continue, there would be an infinite loop.
+        // Host client already handled this, so if we let it continue, there would be an infinite loop.
         if (MatchmakingSystem.IsHostClient)
         {
             return;
@@ -987,7 +985,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
             if (otherCounter.IsMoving)
             {
                 movingTetherCount++;
-                totalVelocity += otherCounter.Rigidbody2D.velocity * 1f;
+                totalVelocity += otherCounter.Rigidbody2D.velocity;
             }
         }
         if (movingTetherCount > 0)
@@ -1013,10 +1011,10 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
         startingLerpPosition = Vector3.zero;
         targetLerpPosition = Vector3.zero;
 
-        if (lerpToPoisitionCoroutine != null)
+        if (lerpToPositionCoroutine != null)
         {
-            StopCoroutine(lerpToPoisitionCoroutine);
-            lerpToPoisitionCoroutine = null;
+            StopCoroutine(lerpToPositionCoroutine);
+            lerpToPositionCoroutine = null;
         }
 
         Cell lastParentTile = previousParentTile ?? mostRecentParentTile;
@@ -1057,12 +1055,12 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
         }
     }
 
-    private bool IsStationaryDuringCorrectedGravility()
+    private bool IsStationaryDuringCorrectedGravity()
     {
         // Never check during UMG.
         if (IsMoving && mutatorManager &&
             // This variation for counters undergoing gravity will only stop when the counter is on the lowest row, on top of another counter, or another gravity passes underneath it.
-            // The values corresponding to these checks should be in sync with Counor.UseGravity(), so that counters don't fall at intervals too vast for their gravity strength.
+            // The values corresponding to these checks should be in sync with Counter.UseGravity(), so that counters don't fall at intervals too vast for their gravity strength.
             mutatorManager.GravityMutator.IsEnabled &&
             VelocityIsZero &&
             ((!mostRecentParentTile || !mostRecentParentTile.Down.cell || mostRecentParentTile.Down.cell.Counter) || 
@@ -1085,7 +1083,7 @@ public class Counter : NetworkBehaviour, BridgeGapMutator.ITether
     }
 
     // A coroutine to lerp the counter's position over time.
-    private IEnumerator LerpToPostion()
+    private IEnumerator LerpToPosition()
     {
         // Should be usable, but if it snaps too hard, increase the time between updates to one physics frame.         
         while (isLerping && Rigidbody2D)

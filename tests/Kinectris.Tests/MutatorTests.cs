@@ -332,7 +332,7 @@ namespace Kinectris.Tests
             Assert.InRange(spawned, 200, 320);
         }
 
-        // ShouldFall: only with gravity on and strong enough for the counter, over an empty cell; ShouldSquahCounterBelow:
+        // ShouldFall: only with gravity on and strong enough for the counter, over an empty cell; ShouldSquashCounterBelow:
         // only a heavier counter over a non-player counter.
         [Fact]
         public void CountersFallAndSquashByTheirGravityStrengthAndMass()
@@ -347,18 +347,18 @@ namespace Kinectris.Tests
             game.Host.Frame();
             Counter crossOverGap = crosses[0], blockOverGap = blocks[0], crossOverBlock = crosses[1], blockOverCross = blocks[2], blockOverBlock = blocks[3], crossOnFloor = crosses[3], crossOverCross = crosses[5];
             Counter[] all = blocks.Concat(crosses).ToArray();
-            Assert.All(all, c => Assert.False(c.ShouldFall(false) || c.ShouldSquahCounterBelow()));
+            Assert.All(all, c => Assert.False(c.ShouldFall(false) || c.ShouldSquashCounterBelow()));
 
             Mutators.GravityMutator.OnToggleActiveState();
             Assert.True(crossOverGap.ShouldFall(false));
             Assert.False(blockOverGap.ShouldFall(false));
-            Assert.True(crossOverBlock.ShouldSquahCounterBelow());
+            Assert.True(crossOverBlock.ShouldSquashCounterBelow());
             Assert.True(crossOverBlock.ShouldFall(false));
-            Assert.All(new[] { blockOverCross, crossOnFloor, crossOverCross }, c => Assert.False(c.ShouldFall(false) || c.ShouldSquahCounterBelow()));
+            Assert.All(new[] { blockOverCross, crossOnFloor, crossOverCross }, c => Assert.False(c.ShouldFall(false) || c.ShouldSquashCounterBelow()));
 
             Mutators.GravityMutator.Slider.value = 1;
             Assert.True(blockOverGap.ShouldFall(false));
-            Assert.All(new[] { blockOverCross, blockOverBlock, crossOnFloor, crossOverCross }, c => Assert.False(c.ShouldFall(false) || c.ShouldSquahCounterBelow()));
+            Assert.All(new[] { blockOverCross, blockOverBlock, crossOnFloor, crossOverCross }, c => Assert.False(c.ShouldFall(false) || c.ShouldSquashCounterBelow()));
         }
 
         // A bomb reaches its tile's up, down, left and right neighbours, never across the grid's edge into the next or previous row.
