@@ -30,7 +30,7 @@ public class GameManager : NetworkBehaviour
     public static Vector3 VFXOffset { get; private set; } = Vector3.back * 2f;
     public delegate System.Collections.IEnumerator EndTurnCoroutineDelegate();
     private Player whoseTurnIsIt = null;
-    private TextMeshProUGUI currentTurnNumber = null;
+    private TextMeshProUGUI currentTurnNumberText = null;
 
     [SerializeField]
     [Tooltip("The UI text elements that displays how much score is needed to end a match.")]
@@ -111,11 +111,11 @@ public class GameManager : NetworkBehaviour
         foreach (var tile in cellObjects)
         {
             Cells[index] = tile.GetComponent<Cell>();
-            Cells[index].GetComponent<Cell>().Index = index;
+            Cells[index].Index = index;
             index++;
         }
 
-        TotalTileCount = index; ;
+        TotalTileCount = index;
 
         // Figure out how many players are playing this match.
         PlayerCount = MatchmakingSystem.IsOnline ? matchmakingSystem.ConnectedClients + 1 : MatchmakingSystem.MinimumGamePlayers;
@@ -136,7 +136,7 @@ public class GameManager : NetworkBehaviour
 
         MatchTime = 0.0f;
 
-        // Figure out which player (if any) the local sha is representing.
+        // Figure out which player (if any) the local client is representing.
         if (MatchmakingSystem.IsHostClient)
         {
             ChosenPlayer = Cross;
@@ -149,7 +149,7 @@ public class GameManager : NetworkBehaviour
         //Set match timeline end turn event.
         EndTurnEvent = EndTurn;
 
-        // Increase time scale to make the game should faster.
+        // Increase time scale to make the game faster.
         Time.timeScale = 1.3f;
 
         PlaySpawnAnimationsAfterLoading();
@@ -182,7 +182,7 @@ public class GameManager : NetworkBehaviour
             if (MatchmakingSystem.IsHostClient && !endMatchRPCSent)
             {
                 EndMatchClientRpc();
-                gameOverMenu.MatchEndedRpc();
+                gameOverMenu.MatchEnded();
                 endMatchRPCSent = true;
             }
         }
@@ -201,7 +201,7 @@ public class GameManager : NetworkBehaviour
         mutatorManager = GameObject.FindGameObjectWithTag("Mutator Manager").GetComponent<MutatorManager>();
         gameLobby = GameLobby.Singleton ?? FindAnyObjectByType<GameLobby>();
         cursorScript = GameObject.FindGameObjectWithTag("Cursor Helper Icon").GetComponent<CursorScript>();
-        currentTurnNumber = GameObject.FindGameObjectWithTag("Current Turn Number").GetComponent<TextMeshProUGUI>();
+        currentTurnNumberText = GameObject.FindGameObjectWithTag("Current Turn Number").GetComponent<TextMeshProUGUI>();
         timeline = GameObject.FindGameObjectWithTag("Timeline").GetComponent<Timeline>();
         matchmakingSystem = FindFirstObjectByType<MatchmakingSystem>();
         tileCoordinatesText = GameObject.FindGameObjectWithTag("Tile Coordinates").GetComponent<TextMeshProUGUI>();
@@ -270,7 +270,7 @@ public class GameManager : NetworkBehaviour
         {
             // Increment turn count.
             Turn += 1;
-            currentTurnNumber.text = Turn.ToString();
+            currentTurnNumberText.text = Turn.ToString();
         }
 
         // Pass a turn between the two players.
@@ -378,7 +378,7 @@ public class GameManager : NetworkBehaviour
         NextPlayersTurn = Circle.Index;
 
         Turn = 1;
-        currentTurnNumber.text = Turn.ToString();
+        currentTurnNumberText.text = Turn.ToString();
         MatchTime = 0.0f;
         processingEndTurnEvent = false;
         endMatchRPCSent = false;
@@ -563,7 +563,7 @@ public class GameManager : NetworkBehaviour
                         if(cellGroups[i][j] == null)
                             continue;
 
-                        if (cellGroups[i][j] && cellGroups[i][j].Index == neighbourCell.GetComponent<Cell>().Index)
+                        if (cellGroups[i][j] && cellGroups[i][j].Index == neighbourCell.Index)
                         {
                             int freeIndex = GetFirstFreeIndex(cellGroups[i]);
                             if (freeIndex != -1)
@@ -653,7 +653,7 @@ public class GameManager : NetworkBehaviour
         {
             if (outlineGroups[i] != null)
             {
-                Transform border = GameObject.FindGameObjectWithTag("Canvas").transform;
+                Transform canvasTransform = GameObject.FindGameObjectWithTag("Canvas").transform;
                 for (int a = 0; a < outlineGroups[i].Length; a++)
                 {
                     if(outlineGroups[i][a] == null || outlineGroups[i][a].Index >= Cells.Length || !Cells[outlineGroups[i][a].Index])
@@ -662,22 +662,22 @@ public class GameManager : NetworkBehaviour
                     // Check Up Neighbour.
                     if (Cells[outlineGroups[i][a].Index].Up.cell && (Cells[outlineGroups[i][a].Index].Up.cell.GroupIndex == -1 || Cells[outlineGroups[i][a].Index].Up.cell.GroupIndex != outlineGroups[i][a].GroupIndex))
                     {
-                        groupBorder.AddLast(Instantiate(tileBorder, outlineGroups[i][a].transform.position + (Vector3.up * outlineGroups[i][a].GetComponent<UnityEngine.UI.Image>().sprite.rect.width * 0.125f), Quaternion.LookRotation(Vector3.forward, Vector3.left), border));
+                        groupBorder.AddLast(Instantiate(tileBorder, outlineGroups[i][a].transform.position + (Vector3.up * outlineGroups[i][a].GetComponent<UnityEngine.UI.Image>().sprite.rect.width * 0.125f), Quaternion.LookRotation(Vector3.forward, Vector3.left), canvasTransform));
                     }
                     // Check Right Neighbour.
                     if (Cells[outlineGroups[i][a].Index].Right.cell && (Cells[outlineGroups[i][a].Index].Right.cell.GroupIndex == -1 ||  Cells[outlineGroups[i][a].Index].Right.cell.GroupIndex != outlineGroups[i][a].GroupIndex))
                     {
-                        groupBorder.AddLast(Instantiate(tileBorder, outlineGroups[i][a].transform.position + (Vector3.right * outlineGroups[i][a].GetComponent<UnityEngine.UI.Image>().sprite.rect.width * 0.125f), Quaternion.identity, border));
+                        groupBorder.AddLast(Instantiate(tileBorder, outlineGroups[i][a].transform.position + (Vector3.right * outlineGroups[i][a].GetComponent<UnityEngine.UI.Image>().sprite.rect.width * 0.125f), Quaternion.identity, canvasTransform));
                     }
                     // Check Down Neighbour.
                     if (Cells[outlineGroups[i][a].Index].Down.cell && (Cells[outlineGroups[i][a].Index].Down.cell.GroupIndex == -1 ||  Cells[outlineGroups[i][a].Index].Down.cell.GroupIndex != outlineGroups[i][a].GroupIndex))
                     {
-                        groupBorder.AddLast(Instantiate(tileBorder, outlineGroups[i][a].transform.position + (Vector3.down * outlineGroups[i][a].GetComponent<UnityEngine.UI.Image>().sprite.rect.width * 0.125f), Quaternion.LookRotation(Vector3.forward, Vector3.left), border));
+                        groupBorder.AddLast(Instantiate(tileBorder, outlineGroups[i][a].transform.position + (Vector3.down * outlineGroups[i][a].GetComponent<UnityEngine.UI.Image>().sprite.rect.width * 0.125f), Quaternion.LookRotation(Vector3.forward, Vector3.left), canvasTransform));
                     }
                     // Check Left Neighbour.
                     if (Cells[outlineGroups[i][a].Index].Left.cell && (Cells[outlineGroups[i][a].Index].Left.cell.GroupIndex == -1 ||  Cells[outlineGroups[i][a].Index].Left.cell.GroupIndex != outlineGroups[i][a].GroupIndex))
                     {
-                        groupBorder.AddLast( Instantiate(tileBorder, outlineGroups[i][a].transform.position + (Vector3.left * outlineGroups[i][a].GetComponent<UnityEngine.UI.Image>().sprite.rect.width * 0.125f), Quaternion.identity, border));
+                        groupBorder.AddLast( Instantiate(tileBorder, outlineGroups[i][a].transform.position + (Vector3.left * outlineGroups[i][a].GetComponent<UnityEngine.UI.Image>().sprite.rect.width * 0.125f), Quaternion.identity, canvasTransform));
                     }
                 }
             }
@@ -707,7 +707,7 @@ public class GameManager : NetworkBehaviour
             return;
 
         // Make sure that if its online, the correct player is taking their turn.
-        if(playerTakingTurn != "" && playerTakingTurn != whoseTurnIsIt.Name.ToString())
+        if(playerTakingTurn != "" && playerTakingTurn != whoseTurnIsIt.Name)
         {
             return;
         }
@@ -925,10 +925,10 @@ public class GameManager : NetworkBehaviour
 
     void MergeTileGroups()
     {
-        bool mergeRecurrsively = true;
-        while (mergeRecurrsively)
+        bool keepMerging = true;
+        while (keepMerging)
         {
-            mergeRecurrsively = MergeTileGroup();
+            keepMerging = MergeTileGroup();
         }
     }
 
@@ -955,7 +955,7 @@ public class GameManager : NetworkBehaviour
                 if (cellGroups[i][j] == null)
                     continue;
 
-                for (int k = 0; k < 8; k++)
+                for (int k = 0; k < (int)Cell.CellID.Count; k++)
                 {
                     Cell neighbour = cellGroups[i][j].AdjacentCells[k].cell;
                     if (!neighbour)

@@ -151,16 +151,16 @@ public class GameOverMenu : Menu
         switch ((MatchStatistic.StatisticType)statisticIndex)
         {
             case MatchStatistic.StatisticType.Score:
-                matchStatistics[statisticIndex].SetValue((int)gameManager.Cross.Index, gameManager.Cross.Score.Value);
-                matchStatistics[statisticIndex].SetValue((int)gameManager.Circle.Index, gameManager.Circle.Score.Value);
+                matchStatistics[statisticIndex].SetValue(gameManager.Cross.Index, gameManager.Cross.Score.Value);
+                matchStatistics[statisticIndex].SetValue(gameManager.Circle.Index, gameManager.Circle.Score.Value);
                 break;
             case MatchStatistic.StatisticType.HighestScoreStreak:
-                matchStatistics[statisticIndex].SetValue((int)gameManager.Cross.Index, gameManager.Cross.HighestScoreStreak);
-                matchStatistics[statisticIndex].SetValue((int)gameManager.Circle.Index, gameManager.Circle.HighestScoreStreak);
+                matchStatistics[statisticIndex].SetValue(gameManager.Cross.Index, gameManager.Cross.HighestScoreStreak);
+                matchStatistics[statisticIndex].SetValue(gameManager.Circle.Index, gameManager.Circle.HighestScoreStreak);
                 break;
             case MatchStatistic.StatisticType.HighestBlockStreak:
-                matchStatistics[statisticIndex].SetValue((int)gameManager.Cross.Index, gameManager.Cross.HighestBlockStreak);
-                matchStatistics[statisticIndex].SetValue((int)gameManager.Circle.Index, gameManager.Circle.HighestBlockStreak);
+                matchStatistics[statisticIndex].SetValue(gameManager.Cross.Index, gameManager.Cross.HighestBlockStreak);
+                matchStatistics[statisticIndex].SetValue(gameManager.Circle.Index, gameManager.Circle.HighestBlockStreak);
                 break;
         }
 
@@ -196,14 +196,14 @@ public class GameOverMenu : Menu
         //If this is the client that's hosting the game...
         if (!MatchmakingSystem.IsJoiningClient)
         {
-            SetMatchStatistics((int)gameManager.Turn, (int)gameManager.MatchTime, (int)gameManager.Cross.TimePlaying, (int)gameManager.Circle.TimePlaying, (int)gameManager.Cross.AverageTimePerTurn, (int)gameManager.Circle.AverageTimePerTurn, gameManager.Cross.LongestScoringLine, gameManager.Circle.LongestScoringLine, gameManager.Cross.MostPointsInATurn, gameManager.Circle.MostPointsInATurn, gameManager.Cross.PowerUpsUsed, gameManager.Circle.PowerUpsUsed);
+            SetMatchStatistics(gameManager.Turn, (int)gameManager.MatchTime, (int)gameManager.Cross.TimePlaying, (int)gameManager.Circle.TimePlaying, (int)gameManager.Cross.AverageTimePerTurn, (int)gameManager.Circle.AverageTimePerTurn, gameManager.Cross.LongestScoringLine, gameManager.Circle.LongestScoringLine, gameManager.Cross.MostPointsInATurn, gameManager.Circle.MostPointsInATurn, gameManager.Cross.PowerUpsUsed, gameManager.Circle.PowerUpsUsed);
 
             DrawMatchStatistics();
         }
     }
 
     //A method that's locally called when the game has ended.
-    public void MatchEndedRpc()
+    public void MatchEnded()
     {
         //If this isn't the host cleint or the server, return.
         if (!MatchmakingSystem.IsHostClient) return;
@@ -236,7 +236,7 @@ public class GameOverMenu : Menu
         FindMatchStatistics();
 
         //Setting the match statistics' comparison properties...
-        matchStatistics[0].comparisonMode = MatchStatistic.ComparisonMode.None;
+        matchStatistics[(int)MatchStatistic.StatisticType.Turn].comparisonMode = MatchStatistic.ComparisonMode.None;
         
         //The time statistics only use seconds, minutes and hours.
         matchStatistics[(int)MatchStatistic.StatisticType.MatchTime].measurement = MatchStatistic.Measurement.Time;
@@ -333,8 +333,8 @@ public class GameOverMenu : Menu
         //If there are no match statistics stored, or the struct is empty, return.
         if (matchStatistics == null || matchStatistics.Length == 0) return;
 
-        int crossPlayerIndex = (int)gameManager.Cross.Index;
-        int circlePlayerIndex = (int)gameManager.Circle.Index;
+        int crossPlayerIndex = gameManager.Cross.Index;
+        int circlePlayerIndex = gameManager.Circle.Index;
 
         //Updating all of the match statistics that don't have automatic comparison...
         matchStatistics[(int)MatchStatistic.StatisticType.Turn].SetValue(0, turnNumber);

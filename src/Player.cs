@@ -109,7 +109,7 @@ public class Player : NetworkBehaviour
     /*-The power-up this player has selected to use. "null" if none was selected-*/
     public IInteractiveMutator SelectedPowerUp { get { return selectedPowerUpIndex == -1 ? null : collectedPowerUps[selectedPowerUpIndex]; } private set { selectedPowerUpIndex = value == null ? -1 : value.PowerUpIndex; } }
     private int selectedPowerUpIndex = -1; // The index used to determined which power-up is currently selected.
-    private IInteractiveMutator[] collectedPowerUps = new IInteractiveMutator[3]; // Store the power-ups collected by the player.
+    private IInteractiveMutator[] collectedPowerUps = new IInteractiveMutator[(int)Mutator.InteractiveTypes.Count]; // Store the power-ups collected by the player.
     private MutatorManager mutatorManager = null;     // Reference to the mutator-manager for the match.
     // Flag that keep track of whether or not this player has a power-up available in this match.
     private NetworkVariable<bool> canBridge = new NetworkVariable<bool>(false); // Whether or not this player has acquired the 'Bridge Gap' power-up.
@@ -186,12 +186,12 @@ public class Player : NetworkBehaviour
     }
 
     /*-Attempts to use the selected power-up on the pressed tile.-*/
-    public bool UsePowerUp(int pressedTile, ref bool placeCunterAfterUse)
+    public bool UsePowerUp(int pressedTile, ref bool placeCounterAfterUse)
     {
         if (SelectedPowerUp == null || collectedPowerUps[selectedPowerUpIndex] == null) return false;
 
         // Store whether or not the power-up was successfully used.
-        bool usedPowerUp = collectedPowerUps[selectedPowerUpIndex].Use(pressedTile, ref placeCunterAfterUse);
+        bool usedPowerUp = collectedPowerUps[selectedPowerUpIndex].Use(pressedTile, ref placeCounterAfterUse);
 
         if (!usedPowerUp) return false; // If the power-up could not be used, then end the function here.
 
@@ -222,7 +222,7 @@ public class Player : NetworkBehaviour
         if (powerUpIndex == -1)
         {
             // Clear the power-up array.
-            collectedPowerUps = new IInteractiveMutator[3];
+            collectedPowerUps = new IInteractiveMutator[(int)Mutator.InteractiveTypes.Count];
             selectedPowerUpIndex = -1;
 
             // Update the flags.
@@ -259,7 +259,7 @@ public class Player : NetworkBehaviour
         switch(scoringMoveType)
         {
             // Logic for changes to the game state that occur if a scoring line is made.
-            case 0:
+            case (int)Solutions.ScoringMoveType.ScoringLine:
                 Score.Value += pointsScored + ScoreStreak.Value; // Update the player's score.
                 if (pointsScored > LongestScoringLine)
                     LongestScoringLine = pointsScored;           // Update the longest line stat, if needed.
@@ -267,12 +267,12 @@ public class Player : NetworkBehaviour
                 PlayScoringLineSoundGlobal(scoringMoveType, scoringLineCreated, scoringLineCreatedVolume);
                 break;
             // Logic for changes to the game state that occur if a blocking line is made.
-            case 1:
+            case (int)Solutions.ScoringMoveType.BlockedLine:
                 Score.Value += 1 + BlockStreak.Value; // Update the player's score.
                 SetScoreStreak(scoringMoveType);     // Update the game's score streak system.
                 PlayScoringLineSoundGlobal(scoringMoveType, scoringLineBlocked, scoringLineBlockedVolume);
                 break;
-            case 2:
+            case (int)Solutions.ScoringMoveType.NoScore:
                 Score.Value += pointsScored;
                 break;
             // Logic for changes to the game state that occur if a player activates a "bomb" power-up.
@@ -365,7 +365,6 @@ public class Player : NetworkBehaviour
             canFling.Value = false;
         }
     }
-    //======= M.U.T.A.T.O.R. ARENA ======//
     /*-Changes the appropriate flag for a power-up availability.-*/
     private void SetPowerUpBool(int powerUpIndex, bool newValue)
     {
@@ -383,7 +382,7 @@ public class Player : NetworkBehaviour
     private void SetScoreStreak(int scoringMoveType)
     {
         // Logic for changes to the game state that occur if a scoring line is made.
-        if (scoringMoveType == 0)
+        if (scoringMoveType == (int)Solutions.ScoringMoveType.ScoringLine)
         {
             // If there's no player that currently has a score streak then this player will.
             if (!LastScorer)
@@ -410,7 +409,7 @@ public class Player : NetworkBehaviour
             scoreStreakText.text = scoreStreakLabel + ScoreStreak.Value.ToString();
         }
         // Logic for changes to the game state that occur if a blocking line is made.
-        else if(scoringMoveType == 1)
+        else if(scoringMoveType == (int)Solutions.ScoringMoveType.BlockedLine)
         {
             // If there's no player that currently has a block streak then this player will.
             if (!LastBlocker)
@@ -442,7 +441,7 @@ public class Player : NetworkBehaviour
     /*-Updates the score display and statistics when the synchronised score changes.-*/
     private void ScoreChanged(int oldScore, int newScore)
     {
-        gameOverMenu.UpdateMatchStatistic(2);
+        gameOverMenu.UpdateMatchStatistic((int)GameOverMenu.MatchStatistic.StatisticType.Score);
         RefreshScoreText();
     }
 
@@ -464,7 +463,7 @@ public class Player : NetworkBehaviour
         if (HighestBlockStreak < BlockStreak.Value)
         {
             HighestBlockStreak = BlockStreak.Value;
-            gameOverMenu.UpdateMatchStatistic(6);
+            gameOverMenu.UpdateMatchStatistic((int)GameOverMenu.MatchStatistic.StatisticType.HighestBlockStreak);
         }
 
         blockStreakText.text = blockStreakLabel + newStreak.ToString();
@@ -611,11 +610,11 @@ public class Player : NetworkBehaviour
         switch (scoringMoveType)
         {
             // Logic for changes to the game state that occur if a scoring line is made.
-            case 0:
+            case (int)Solutions.ScoringMoveType.ScoringLine:
                 scoringLineSound = scoringLineCreated;
                 break;
             // Logic for changes to the game state that occur if a blocking line is made.
-            case 1:
+            case (int)Solutions.ScoringMoveType.BlockedLine:
                 scoringLineSound = scoringLineBlocked;
                 break;
             default:

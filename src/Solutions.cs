@@ -77,7 +77,7 @@ public class Solutions : NetworkBehaviour
             return;
         }
 
-        Cell.AdjacentCell[] upTriadCCWFromUpLeft = new Cell.AdjacentCell[4] { tile.GetComponent<Cell>().UpLeft, tile.GetComponent<Cell>().Up, tile.GetComponent<Cell>().UpRight, tile.GetComponent<Cell>().Left };
+        Cell.AdjacentCell[] searchDirections = new Cell.AdjacentCell[4] { tile.UpLeft, tile.Up, tile.UpRight, tile.Left };
 
         List<int> newScoringIndexes = new List<int>();
         ScoringMoveType scoreType = ScoringMoveType.NoScore;
@@ -86,7 +86,7 @@ public class Solutions : NetworkBehaviour
 
         int lastScoringPointsForBlocked = -1;
 
-        foreach (Cell.AdjacentCell adjacentCell in upTriadCCWFromUpLeft)
+        foreach (Cell.AdjacentCell adjacentCell in searchDirections)
         {
             CheckCellAndAvoidNullRefs(tile, registerBlocking, newScoringIndexes, adjacentCell.id, gameManager.Cells[tile.Index].Counter.tag, out scoreType, ref scoreStreakPoints, Player.LastScorer);
 
@@ -113,7 +113,7 @@ public class Solutions : NetworkBehaviour
                 if (scoreType == ScoringMoveType.BlockedLine)
                 {
                     pointsScored = true;
-                    // REF Point 1: SHOW POINTS SCORED VFX
+                    // SHOW POINTS SCORED VFX
                     OnScoreVFX((int)scoreType, tile.Index);
 
                 }
@@ -133,7 +133,7 @@ public class Solutions : NetworkBehaviour
                 gameManager.Cells[index].Counter.Scoring(true);
                 gameManager.Cells[index].Counter.HighlightCounter(true);
 
-                // REF Point 1: SHOW POINTS SCORED VFX
+                // SHOW POINTS SCORED VFX
                 OnScoreVFX((int)ScoringMoveType.ScoringLine, index);
             }
         }
@@ -242,7 +242,7 @@ public class Solutions : NetworkBehaviour
 
         // If the searchDirection was changed, search again, otherwise keep the position we started with (Down direction is default).
         int endIndex = pressedTileIndex;
-        if ((int)searchDirection >= 0 && (int)searchDirection < 8) // out of bounds check
+        if ((int)searchDirection >= 0 && (int)searchDirection < (int)Cell.CellID.Count) // out of bounds check
         {
             endIndex = LastIndexInLine(pressedTileIndex, searchDirection, counterToSearchFor);
         }
@@ -267,7 +267,7 @@ public class Solutions : NetworkBehaviour
 
         while (counterToAggregate.ParentTile.Index != endIndex)
         {
-            // As long as there is a counter on this cell, and it is active (BIG BUG FIX), then search more
+            // As long as there is a counter on this cell, and it is active, then search more
             if (!nextCell.cell || !nextCell.cell.Counter || !nextCell.cell.Counter.IsActive.Value)
             {
                 break;
@@ -382,17 +382,17 @@ public class Solutions : NetworkBehaviour
         {
             case (int)ScoringMoveType.ScoringLine:
                 // Spawn in a particle effect for the line scored. 
-                SpawnAndUnsubVFX(pointsVFX, position);
+                SpawnVFXAndTrackDelay(pointsVFX, position);
                 break;
             case (int)ScoringMoveType.BlockedLine:
                 // Spawn in a particle effect for the blocked score. 
-                SpawnAndUnsubVFX(pointsVFX, position);
-                SpawnAndUnsubVFX(blockedScoringLineVFX, gameManager.Cells[tileIndex].Counter.transform.position + Vector3.back);
+                SpawnVFXAndTrackDelay(pointsVFX, position);
+                SpawnVFXAndTrackDelay(blockedScoringLineVFX, gameManager.Cells[tileIndex].Counter.transform.position + Vector3.back);
                 break;
             default:
                 
                 // Spawn in a particle effect for the line scored. 
-                SpawnAndUnsubVFX(pointsVFX, position);
+                SpawnVFXAndTrackDelay(pointsVFX, position);
                 break;
         }
 
@@ -411,7 +411,7 @@ public class Solutions : NetworkBehaviour
     /// <summary>
     /// Spawns a VFX Object in the level and adds to the total delay count until it is destroyed.
     /// </summary>
-    private void SpawnAndUnsubVFX(GameObject vfxToSpawn, Vector3 spawnPosition)
+    private void SpawnVFXAndTrackDelay(GameObject vfxToSpawn, Vector3 spawnPosition)
     {
         var floatingGraphic = Instantiate(vfxToSpawn, spawnPosition, Quaternion.identity, gameplayCanvas.transform).GetComponent<FloatingGraphic>();
         
@@ -467,11 +467,10 @@ public class Solutions : NetworkBehaviour
 
     void CheckCellAndAvoidNullRefs(Cell tile, bool registerBlocking, List<int> newScoringIndexes, Cell.CellID searchDirection, string counterToSearchFor, out ScoringMoveType scoreType, ref int scoreStreakPoints, Player lastScorer)
     {
-        List<int> lineScoringIndexes = new List<int>();
-        GetScoringLine(tile.Index, searchDirection, out lineScoringIndexes, out bool foundDifferentCounter, registerBlocking, counterToSearchFor);
+        GetScoringLine(tile.Index, searchDirection, out List<int> lineScoringIndexes, out bool foundDifferentCounter, registerBlocking, counterToSearchFor);
 
         if (!CompareJaggedArrayAndSequence(allRegisteredScoringIndexes.ToArray(), lineScoringIndexes.ToArray())
-            && OnScore(tile.Counter.Owner.Name.ToString(), lineScoringIndexes, foundDifferentCounter, out scoreType))
+            && OnScore(tile.Counter.Owner.Name, lineScoringIndexes, foundDifferentCounter, out scoreType))
         {
             newScoringIndexes.AddRange(lineScoringIndexes);
 
