@@ -58,7 +58,7 @@ public class GameLobby : NetworkBehaviour
     private const float maximumLobbyPollTime = 1;
     private float timeSinceLastPoll = 0;
     private Coroutine pollLobbyCoroutine = null;
-    private bool loadingNextSceme = false, isDisconnecting = false;
+    private bool loadingNextScene = false, isDisconnecting = false;
     private UnityEvent<ulong> clientDisconnectedEvent = new UnityEvent<ulong>(), anotherClientDisconnectedEvent = new UnityEvent<ulong>();
     private bool persistentEventCallbacksRegistered = false, nonPersistentEventCallbacksRegistered = false;
     private MatchmakingSystem matchmakingSystem = null;
@@ -135,7 +135,7 @@ public class GameLobby : NetworkBehaviour
     {   // Exist if the connected lobby does not exist or the player is not active.
         if (ConnectedLobby == null || string.IsNullOrEmpty(playerName.Trim(' '))) { return false; }
 
-        UpdatePlayerOptions updatedPlayerOtions = new UpdatePlayerOptions()
+        UpdatePlayerOptions updatedPlayerOptions = new UpdatePlayerOptions()
         {
             // Update the player's name with the entered name.
             Data = new Dictionary<string, PlayerDataObject>()
@@ -145,7 +145,7 @@ public class GameLobby : NetworkBehaviour
             },
         };
 
-        ConnectedLobby = await LobbyService.Instance.UpdatePlayerAsync(ConnectedLobby.Id, matchmakingSystem.PlayerId, updatedPlayerOtions);
+        ConnectedLobby = await LobbyService.Instance.UpdatePlayerAsync(ConnectedLobby.Id, matchmakingSystem.PlayerId, updatedPlayerOptions);
 
         return true;
     }
@@ -176,8 +176,7 @@ public class GameLobby : NetworkBehaviour
             // Store the player with their network id and the index of their player object.
             if (!ConnectedPlayers.ContainsKey(playerNetworkId))
             {
-                int j = i;
-                ConnectedPlayers.Add(playerNetworkId, j);
+                ConnectedPlayers.Add(playerNetworkId, i);
             }
         }
 
@@ -404,7 +403,7 @@ public class GameLobby : NetworkBehaviour
                 {   // Ignore the host.
                     if (!NetworkManager){ break;}
                     if (ConnectedLobby.Players[i].Data == null || !ConnectedLobby.Players[i].Data.ContainsKey(PlayersNetworkIdKey) || 
-                        string.IsNullOrEmpty(ConnectedLobby.Players[i].Data[PlayersNetworkIdKey].Value) || ConnectedLobby.Players[i].Data[PlayersNetworkIdKey].Value == 0.ToString()) 
+                        string.IsNullOrEmpty(ConnectedLobby.Players[i].Data[PlayersNetworkIdKey].Value) || ConnectedLobby.Players[i].Data[PlayersNetworkIdKey].Value == "0") 
                     { continue; }
 
                     // Convert the string of digits of the player's network id to an interger. 
@@ -605,7 +604,7 @@ public class GameLobby : NetworkBehaviour
 
     private void CheckEveryoneIsReady()
     { // Start the next scene if the host has received a ready up call from every client.
-        if (loadingNextSceme || !MatchmakingSystem.IsHostClient || !lobbyMenu){ return; }
+        if (loadingNextScene || !MatchmakingSystem.IsHostClient || !lobbyMenu){ return; }
          
         if (ConnectedLobby.Players.Count < MatchmakingSystem.MinimumGamePlayers) {  return; }
 
@@ -621,10 +620,10 @@ public class GameLobby : NetworkBehaviour
         }
 
         // Go to online game when all players have readied.
-        if (!loadingNextSceme && canStart)
+        if (!loadingNextScene && canStart)
         {
             matchmakingSystem.PlayOnlineMatch();
-            loadingNextSceme = matchmakingSystem.IsLoading;
+            loadingNextScene = matchmakingSystem.IsLoading;
         }
     }
 
@@ -648,7 +647,7 @@ public class GameLobby : NetworkBehaviour
         Start();
 
         // Allow the game to advance to the next scene.
-        loadingNextSceme = false;
+        loadingNextScene = false;
 
         // Set the active scene to the game scene when it is no longer changing. 
         // Also remove the menu scene to make space for future additive scene loads which also cause this function to be called.
@@ -658,11 +657,11 @@ public class GameLobby : NetworkBehaviour
         }
     }
 
-    private void SceneLoadEventCompleted(Scene arg0, LoadSceneMode arg1)
+    private void SceneLoadEventCompleted(Scene scene, LoadSceneMode loadSceneMode)
     {
         if (MatchmakingSystem.IsOnline) { return; }
 
-        SceneLoadEventCompleted(arg0.name);
+        SceneLoadEventCompleted(scene.name);
     }
 
     private void SceneLoadEventCompleted(string sceneName, LoadSceneMode loadSceneMode, List<ulong> clientsCompleted, List<ulong> clientsTimedOut)
@@ -673,14 +672,13 @@ public class GameLobby : NetworkBehaviour
 
     #endregion
 
-    #region Inernal General Methods
+    #region Internal General Methods
 
     public float ConvertStringToFloat(string stringToConvert)
     {
         bool hasDecimal = stringToConvert.Contains('.');
         string[] subStrings = stringToConvert.Split('.');
-        int TranslatedIntegerString = ConvertStringToInt(subStrings[0]);
-        float translatedFloat = TranslatedIntegerString;
+        float translatedFloat = ConvertStringToInt(subStrings[0]);
 
         if (hasDecimal)
         {
@@ -688,9 +686,9 @@ public class GameLobby : NetworkBehaviour
             {
                 if (!char.IsDigit(subStrings[1][i])) { return -1; }
 
-                int currsentIntegerValue = ConvertCharToInt(subStrings[1][i]);
+                int currentIntegerValue = ConvertCharToInt(subStrings[1][i]);
                 float currentFloatPlaceValue = Mathf.Pow(0.1f, i + 1);
-                for (int j = 0; j < currsentIntegerValue; j++)
+                for (int j = 0; j < currentIntegerValue; j++)
                 {
                     translatedFloat += currentFloatPlaceValue;
                 }

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Threading.Tasks;
-using UnityEngine.SceneManagement;
 
 public class LoadingScreen : MonoBehaviour
 {
@@ -51,7 +50,7 @@ public class LoadingScreen : MonoBehaviour
     }
 
     //This method is called to check if all of the opening animations have finished...
-    public async Task PlayingOpeningAnimation()
+    public async Task WaitForOpeningAnimation()
     {
         //If the loading screen or the loading blocks don't exist, or if the loading screen is already hiding, return.
         if (!loadingScreen || !loadingScreen.activeInHierarchy || loadingBlocks.Length == 0 || !IsLoading || HidingLoadingScreen) return;
@@ -148,8 +147,6 @@ public class LoadingScreen : MonoBehaviour
     //This method is called to wait until a newly loaded scene has initialised its timeline component... 
     async Task WaitForTimelineToInitialise()
     {
-        Scene scene = SceneManager.GetSceneByName("Kinectris");
-
         //If the game manager exists and the game is already over...
         if (gameManager && gameManager.GameOver) 
         {
@@ -171,7 +168,7 @@ public class LoadingScreen : MonoBehaviour
                 
                 //If this has tried 4 times, stop.
                 if(++timesWaited >= 4) break;
-            };
+            }
         }
 
         //Setting the loading event has finished...

@@ -344,7 +344,7 @@ public class LobbyMenu : Menu
     public void ShowLobbies(List<Lobby> searchResults)
     {
         hostSettingsArea.SetActive(false);
-        lobbyDetails.gameObject.SetActive(false);
+        lobbyDetails.SetActive(false);
         lobbySearchResultsArea.SetActive(true);
 
         selectedLobbysId = "";
@@ -438,7 +438,7 @@ public class LobbyMenu : Menu
         if (callbacksRegisteredWithEvents == false)
         {
             gameLobby.SubscribeToClientDisconnected(DisconnectCallback);
-            gameLobby.SubscribeToClientDisconnected(ClearlobbyDetails);
+            gameLobby.SubscribeToClientDisconnected(ClearLobbyDetails);
 
             gameLobby.SubscribeToAnotherClientDisconnected(AnotherClientDisconnected);
 
@@ -541,7 +541,7 @@ public class LobbyMenu : Menu
         }
     }
 
-    private void ClearlobbyDetails(ulong clientsNetworkID)
+    private void ClearLobbyDetails(ulong clientsNetworkID)
     {
         lobbyTextInputField.text = "";
         connectedLobbyName.text = "";

@@ -1,5 +1,4 @@
 using UnityEngine;
-using UnityEngine.SceneManagement;
 
 public class MainMenu : Menu
 {
@@ -8,8 +7,6 @@ public class MainMenu : Menu
     protected override void Start()
     {
         base.Start();
-
-        SceneManager.GetSceneByName("Kinectris");
     }
 
     /* METHODS */

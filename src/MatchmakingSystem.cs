@@ -840,7 +840,7 @@ public class MatchmakingSystem : NetworkBehaviour
     /// <param name="showLoadingScreen">Disable the loading screen when reloading a scene.</param>
     private async void UnloadScene(Scene sceneToUnload, bool showLoadingScreen) 
     {
-        if (SceneManager.GetSceneByName(sceneToUnload.name) is { } sceneByName && SceneManager.loadedSceneCount == 1)
+        if (SceneManager.loadedSceneCount == 1)
         {
             return;
         }
@@ -879,7 +879,6 @@ public class MatchmakingSystem : NetworkBehaviour
         SceneManager.SetActiveScene(currentActiveScene);
         NetworkManager.SceneManager.UnloadScene(sceneToUnload);
         IsUnloadingAScene = false;
-        currentActiveScene = new Scene();
     }
 
     /// <summary>
@@ -943,14 +942,14 @@ public class MatchmakingSystem : NetworkBehaviour
         }
     }
 
-    private void SceneLoadEventCompleted(Scene arg0, LoadSceneMode arg1) 
+    private void SceneLoadEventCompleted(Scene scene, LoadSceneMode loadSceneMode) 
     { 
         if (IsOnline == true)
         {
             return;
         }
 
-        SceneLoadEventCompleted(arg0.name);
+        SceneLoadEventCompleted(scene.name);
     }
 
 
@@ -969,7 +968,7 @@ public class MatchmakingSystem : NetworkBehaviour
     {
         // Delays 0.04 seconds.
         await Task.Delay(40);
-        await loadingScreen.PlayingOpeningAnimation();
+        await loadingScreen.WaitForOpeningAnimation();
     }
 
     /// <summary>
