@@ -48,8 +48,7 @@ public class BackgroundCounter : MonoBehaviour
         if (manipulationMethod == ManipulationMethods.EnlargeAndShrink)
         {
             float randomScale = Random.Range (originalScale.x * minimumSize, originalScale.x * maximumSize);
-            Vector3 newScale = new Vector3 (randomScale, randomScale, randomScale);
-            gameObject.transform.localScale = newScale;
+            gameObject.transform.localScale = new Vector3 (randomScale, randomScale, randomScale);
             if (Random.Range (0, 2) > 0)
             {
                 enlarge = false;

@@ -208,10 +208,10 @@ public class BombMutator : Mutator, IInteractiveMutator
     List<Cell> tilesToCheck = new()
     {
       gameManager.Cells[centralTileIndex],
-      gameManager.Cells[centralTileIndex].GetComponent<Cell>().Up.cell,
-      gameManager.Cells[centralTileIndex].GetComponent<Cell>().Left.cell,
-      gameManager.Cells[centralTileIndex].GetComponent<Cell>().Down.cell,
-      gameManager.Cells[centralTileIndex].GetComponent<Cell>().Right.cell
+      gameManager.Cells[centralTileIndex].Up.cell,
+      gameManager.Cells[centralTileIndex].Left.cell,
+      gameManager.Cells[centralTileIndex].Down.cell,
+      gameManager.Cells[centralTileIndex].Right.cell
     };
 
     foreach (Cell tile in tilesToCheck)

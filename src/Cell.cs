@@ -51,7 +51,7 @@ public partial class Cell : MonoBehaviour {
     public static float VerticalDistance { get; private set; }
     public static float DiagonalDistance { get; private set; }
     public static float SmallestDistanceToAdjacentTile { get; private set; }
-    public static float GrestestDistanceToAdjacentTile { get; private set; }
+    public static float GreatestDistanceToAdjacentTile { get; private set; }
 
     public void ToggleTile (bool interactable, Color colour) {
         GetComponent<Button> ().interactable = interactable;
@@ -61,18 +61,18 @@ public partial class Cell : MonoBehaviour {
     public void UpdateInteractableState () {
         // Cells with PowerUp counters should always be interactable so it can be destroyed.
         // So if this Cell has a Counter that isn't a PowerUp.
-        if((bool)Counter && Counter?.CounterType != Counter.CounterTypes.PowerUp)
+        if(Counter && Counter?.CounterType != Counter.CounterTypes.PowerUp)
         {
             ToggleTile(false, Color.grey);
         }
         else
         {
-            bool thisCellHasNoCounter = !(bool)Counter || Counter?.CounterType == Counter.CounterTypes.PowerUp;
-            bool belowCellHasACounter = (bool)Down.cell?.Counter;
+            bool thisCellHasNoCounter = !Counter || Counter?.CounterType == Counter.CounterTypes.PowerUp;
+            bool belowCellHasACounter = Down.cell?.Counter;
             // If this cell is the first to join the group.
             if (thisCellHasNoCounter) {
                 // Interactable state of Cell when it's the first of the group to be played on.
-                if (!(bool)Down.cell || (belowCellHasACounter && Down.cell?.Counter?.CounterType != Counter.CounterTypes.PowerUp)) {
+                if (!Down.cell || (belowCellHasACounter && Down.cell?.Counter?.CounterType != Counter.CounterTypes.PowerUp)) {
                     ToggleTile(true, Color.white);
                 } else {
                     ToggleTile(true, Color.grey);
@@ -100,7 +100,7 @@ public partial class Cell : MonoBehaviour {
             gameManager.TakeTurn ($"{gameManager.ChosenPlayer.Name}", Index);
         } else if (MatchmakingSystem.IsJoiningClient == true) {
             if (gameManager.WhoseTurnIsIt.SelectedPowerUp is FlingMutator) {
-                mutatorManager.FlingPowerUp.GetFlingVariables (Index);
+                mutatorManager.FlingPowerUp.SetFlingVariables (Index);
             }
             gameManager.TakeTurnServerRpc ($"{gameManager.ChosenPlayer.Name}", Index);
             cursorScript.ChangeHelperIcon (null);
@@ -162,9 +162,9 @@ public partial class Cell : MonoBehaviour {
                 SmallestDistanceToAdjacentTile = HorizontalDistance;
             }
         }
-        if (GrestestDistanceToAdjacentTile == 0.0f) {
+        if (GreatestDistanceToAdjacentTile == 0.0f) {
             if (HorizontalDistance != 0 && VerticalDistance != 0 && DiagonalDistance != 0) {
-                GrestestDistanceToAdjacentTile = DiagonalDistance;
+                GreatestDistanceToAdjacentTile = DiagonalDistance;
             }
         }
     }

@@ -43,7 +43,7 @@ public class CursorScript : NetworkBehaviour
             cursorHelperIcon.sprite = helperIcon;
         }
 
-        ToggleHelperIcon((helperIcon) ? true : false);
+        ToggleHelperIcon(helperIcon);
     }
 
     private void Start()

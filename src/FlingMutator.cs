@@ -27,7 +27,7 @@ public class FlingMutator : Mutator, IInteractiveMutator
 
     public Mutator.InteractiveTypes InteractiveType
     {
-        get => Mutator.InteractiveTypes.FlingMutator;
+        get => interactiveType;
         set { }
     }
 
@@ -111,8 +111,8 @@ public class FlingMutator : Mutator, IInteractiveMutator
     public void ToggleTiles()
     {
         Player player = MatchmakingSystem.IsOnline
-            ? player = gameManager.ChosenPlayer
-            : player = gameManager.WhoseTurnIsIt;
+            ? gameManager.ChosenPlayer
+            : gameManager.WhoseTurnIsIt;
 
         if (!player.CanFling || player.SelectedPowerUp is not null && player.SelectedPowerUp.InteractiveType != Mutator.InteractiveTypes.FlingMutator) return;
 
@@ -151,7 +151,7 @@ public class FlingMutator : Mutator, IInteractiveMutator
         instantiatedCounter.AssignToTile(randomIndex);
     }
 
-    public void GetFlingVariables(int pressedTile)
+    public void SetFlingVariables(int pressedTile)
     {
         Vector2 counterPosition = gameManager.Cells[pressedTile].transform.position;
         Vector2 mousePosition = Camera.main.ScreenToWorldPoint(Input.mousePosition);
@@ -209,7 +209,7 @@ public class FlingMutator : Mutator, IInteractiveMutator
         }
         else
         {
-            GetFlingVariables(pressedTile);
+            SetFlingVariables(pressedTile);
             Fling(pressedTile, flingForce, flingDirection);
         }
     }
@@ -251,7 +251,7 @@ public class FlingMutator : Mutator, IInteractiveMutator
 
         if (flingForce == 0 && flingDirection == Vector2.zero)
         {
-            GetFlingVariables(pressedTile);
+            SetFlingVariables(pressedTile);
         }
 
         SendVariablesAndFlingServerRpc(pressedTile, flingForce, flingDirection);

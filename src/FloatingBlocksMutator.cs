@@ -44,8 +44,8 @@ public class FloatingBlocksMutator : Mutator, IMutatorSlider
         base.GenerateCounters();
 
         int spawnedCounters = 0;
-        int spawnCounters = (int)(gameManager.Cells.Length * (currentSpawnPercentage / 100));
-        while (spawnedCounters < spawnCounters)
+        int countersToSpawn = (int)(gameManager.Cells.Length * (currentSpawnPercentage / 100));
+        while (spawnedCounters < countersToSpawn)
         {
             int randomIndex = Random.Range(0, gameManager.Cells.Length);
             if (gameManager.Cells[randomIndex].Counter) continue;

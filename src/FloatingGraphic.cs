@@ -27,7 +27,7 @@ public class FloatingGraphic : DestroyAfterSetTime
 
     private void FixedUpdate()
     {
-        transform.transform.position += Vector3.up * moveSpeedMultiplier * Time.deltaTime;
+        transform.position += Vector3.up * moveSpeedMultiplier * Time.deltaTime;
 
         if (graphic)
         {

@@ -94,7 +94,7 @@ public abstract class Menu : NetworkBehaviour
     {
         if (parentMenu)
         {
-            return parentMenu.ParentMenuCount(count += 1);
+            return parentMenu.ParentMenuCount(count + 1);
         }
 
         return count;

@@ -18,7 +18,7 @@ public class SelectionWheel : NetworkBehaviour
     private GraphicRaycaster graphicRaycaster = null;
     private PointerEventData pointerEventData = null;
 
-    SelectionWheelOption[] selectionWheelOptions = new SelectionWheelOption[3];
+    SelectionWheelOption[] selectionWheelOptions = new SelectionWheelOption[(int)Mutator.InteractiveTypes.Count];
 
     [SerializeField]
     private Image backImage = null;
@@ -192,15 +192,15 @@ public class SelectionWheel : NetworkBehaviour
         UpdateOption(powerUpIndex, collected);
     }
 
-    private void UpdateOption(int optionInex, bool selectable)
+    private void UpdateOption(int optionIndex, bool selectable)
     {
-        if (selectionWheelOptions[optionInex] == null || selectionWheelOptions[optionInex].Button == null || selectionWheelOptions[optionInex].Icon == null)
+        if (selectionWheelOptions[optionIndex] == null || selectionWheelOptions[optionIndex].Button == null || selectionWheelOptions[optionIndex].Icon == null)
         {
             return;
         }
 
-        selectionWheelOptions[optionInex].Button.interactable = selectable ? true : false;
-        selectionWheelOptions[optionInex].Icon.color = selectable ? Color.white : Color.black;
+        selectionWheelOptions[optionIndex].Button.interactable = selectable;
+        selectionWheelOptions[optionIndex].Icon.color = selectable ? Color.white : Color.black;
         
     }
 

@@ -143,8 +143,7 @@ namespace MutatorNamespace
             var mutatorAudioSource = mutatorAudioSources[mutatorTag];
             mutatorAudioSource.clip = soundToPlay;
 
-            var volume = OptionsMenu.SFXVolume;
-            mutatorAudioSource.volume = volume;
+            mutatorAudioSource.volume = OptionsMenu.SFXVolume;
 
             mutatorAudioSource.Play();
         }
