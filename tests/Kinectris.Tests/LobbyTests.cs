@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Kinectris.Tests
 {
-    /// <summary>The online lobby (job 20) and the error message (job 22): create, host, search, join, ready and leave.</summary>
+    /// <summary>The online lobby and the error message: create, host, search, join, ready and leave.</summary>
     public class LobbyTests
     {
         private const string TooShort = "The password is too short. The minimum length is: 8 characters.";

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Kinectris.Tests
 {
-    /// <summary>A local match (jobs 6 to 11): turns, hover, scoring, blocking, game over, restart and the side panel.</summary>
+    /// <summary>A local match: turns, hover, scoring, blocking, game over, restart and the side panel.</summary>
     public class MatchTests
     {
         // Cross's four lines in a full match: across, then three columns; Circle never lines up four.

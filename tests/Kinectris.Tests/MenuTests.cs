@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Kinectris.Tests
 {
-    /// <summary>The menus (jobs 2 to 5 and 23): main menu, options and their saving, pause, the loading screen, the scroll zone.</summary>
+    /// <summary>The menus: main menu, options and their saving, pause, the loading screen, the scroll zone.</summary>
     public class MenuTests
     {
         // Play opens the play menu and Back closes it; the background counters spawn and fall.

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace Kinectris.Tests
 {
-    /// <summary>The mutators and power-ups (jobs 12 to 19), then the rules they rest on.</summary>
+    /// <summary>The mutators and power-ups, then the rules they rest on.</summary>
     public class MutatorTests
     {
         // The match's mutator manager.

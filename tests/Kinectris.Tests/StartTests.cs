@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Kinectris.Tests
 {
-    /// <summary>The start (jobs 1, 2 and 5): Boot, the main menu, a local match and quitting.</summary>
+    /// <summary>The start: Boot, the main menu, a local match and quitting.</summary>
     public class StartTests
     {
         [Fact]
